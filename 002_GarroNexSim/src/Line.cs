@@ -15,7 +15,7 @@ public sealed class Line
 
     public Line(string id, Func<Ctx, bool>? when = null, string? why = null,
                 double weight = -1, string? group = null, string? family = null,
-                bool once = false, bool oncePerPlayer = false, bool cooldown = false, bool mustSay = false)
+                bool oncePerMatch = false, bool oncePerPlayer = false, bool cooldown = false, bool mustSay = false)
     {
         Id = id; When = when; Why = why; MustSay = mustSay;
         // An unset weight becomes 1 for a default line and 2 for a conditional line. An explicit 0
@@ -23,7 +23,7 @@ public sealed class Line
         Weight = weight >= 0 ? weight : (when == null ? 1 : 2);
         Group = group ?? DefaultGroup(id);
         Family = family;
-        OncePerMatch = once; OncePerPlayer = oncePerPlayer; CrossMatchCooldown = cooldown;
+        OncePerMatch = oncePerMatch; OncePerPlayer = oncePerPlayer; CrossMatchCooldown = cooldown;
     }
 
     /// <summary>The line's own name up to its " - N" number, with a trailing "b" stripped.</summary>

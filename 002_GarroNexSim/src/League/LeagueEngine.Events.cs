@@ -261,7 +261,7 @@ public sealed partial class LeagueEngine
             headline = $"{Short(f.Team1).ToUpperInvariant()} AND {Short(f.Team2).ToUpperInvariant()} SHARE THE SPOILS";
             body = $"{Cap(Name(f.Team1))} and {Name(f.Team2)} finished level at {f.Score1}-{f.Score2} at the Gemsteader Boulodrome.";
             if (f.Stage != Stage.Regular)
-                body += State.Config.TieBreak == TieBreak.Replay
+                body += State.Config.TieBreak == PlayoffTieBreak.Replay
                     ? " With a playoff place at stake, the match will be replayed."
                     : " The " + Short(f.Winner) + " go through as the higher seed.";
         }

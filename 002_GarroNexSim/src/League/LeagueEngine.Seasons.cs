@@ -91,7 +91,7 @@ public sealed partial class LeagueEngine
         var table = Standings();
         if (!hasSemi && !hasFinal)
         {
-            if (State.Config.Playoffs == PlayoffFormat.Cup)
+            if (State.Config.Playoffs == PlayoffFormat.SemisAndFinal)
             {
                 // Seeds 1 v 4 and 2 v 3, with the higher seed as Team1.
                 AddFixture(Stage.Semi, 1, table[0].Team, table[3].Team, 1, 4);
@@ -285,7 +285,7 @@ public sealed partial class LeagueEngine
         {
             // A replay keeps stage, round and seeds. The round then still has an unplayed fixture,
             // so the end-of-round block below waits for it.
-            if (State.Config.TieBreak == TieBreak.Replay)
+            if (State.Config.TieBreak == PlayoffTieBreak.Replay)
                 AddFixture(f.Stage, f.Round, f.Team1, f.Team2, f.Seed1, f.Seed2, replay: true);
             else f.Winner = f.Seed1 <= f.Seed2 ? f.Team1 : f.Team2;
         }
