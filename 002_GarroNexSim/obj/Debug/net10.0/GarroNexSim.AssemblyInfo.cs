@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("GarroNexSim")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+378508e2ff20b0a16e5039b966145aecda6413e9")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+313cbbf518cf50d018bfcb5cc2c3318e36c9c0f9")]
 [assembly: System.Reflection.AssemblyProductAttribute("GarroNexSim")]
 [assembly: System.Reflection.AssemblyTitleAttribute("GarroNexSim")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
