@@ -330,13 +330,13 @@ internal static class Director
 
             switch (Live.Plan.OnEvent(i, out var call))
             {
-                case StepAction.NotOurs:
+                case StepAction.Pass:
                     return;
                 case StepAction.Silence:
                     __result = null;
                     if (Plugin.VerboseLog.Value) Plugin.Out($"  #{i} silent (vanilla picked {vanillaPick})");
                     return;
-                case StepAction.LetEvaluate:
+                case StepAction.Open:
                     // The first possible event is taken as the gate that opens the show, whatever
                     // the game picked.
                     __result = clip.possibleEvents[0];     // gate event opens the show

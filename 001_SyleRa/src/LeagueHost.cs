@@ -346,7 +346,7 @@ internal static class LeagueHost
     internal static string Describe(MatchSetup s)
     {
         var f = s.Fixture;
-        string kind = f.Stage == Stage.RegularSeason ? $"round {f.Round}" : (f.Stage == Stage.StarchSeries ? "Starch Series" : "District Series") + (f.IsReplay ? " replay" : "");
+        string kind = f.Stage == Stage.Regular ? $"round {f.Round}" : (f.Stage == Stage.Final ? "Starch Series" : "District Series") + (f.IsReplay ? " replay" : "");
         var absent = s.Absent1.Count + s.Absent2.Count > 0
             ? $" (absent: {string.Join(", ", s.Absent1.Concat(s.Absent2).Select(p => p.Name))})" : "";
         return $"season {f.Season} {kind}: {s.Team1.Name} {s.Result.Score1}-{s.Result.Score2} {s.Team2.Name}{absent}";
@@ -401,7 +401,7 @@ internal static class LeagueHost
                 var f = next[i];
                 // The day number is whole 24-hour steps of game time.
                 string when = i < times.Count ? $"day {Math.Floor(times[i] / 24)} {Plugin.Clock(times[i])}" : "later";
-                b.AppendLine($"  {when}: {Roster.FullNames[f.Team1]} v {Roster.FullNames[f.Team2]} ({(f.Stage == Stage.RegularSeason ? "round " + f.Round : (f.Stage == Stage.StarchSeries ? "Starch Series" : "District Series"))})");
+                b.AppendLine($"  {when}: {Roster.FullNames[f.Team1]} v {Roster.FullNames[f.Team2]} ({(f.Stage == Stage.Regular ? "round " + f.Round : (f.Stage == Stage.Final ? "Starch Series" : "District Series"))})");
             }
         }
 

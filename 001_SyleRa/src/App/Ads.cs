@@ -204,7 +204,7 @@ internal static class Ads
         // With no ads loaded, the slot stays empty.
         if (c == null) return;
         Style k = c.Style;
-        var border = Ui.Hex(k.Border), alt = Ui.Hex(k.Alt);
+        Color border = Ui.Hex(k.Border), alt = Ui.Hex(k.Alt);
         RectTransform frame = Ui.Panel(parent, "Ad", border, x0, y0, x1, y1);
         var frameImage = frame.GetComponent<UnityEngine.UI.Image>();
         // The frame swaps between the Border and Alt colours with the blink state.

@@ -214,7 +214,7 @@ internal static class BetsPage
             0.06f, 0.1f, 0.6f, 0.9f, TextAlignmentOptions.MidlineLeft, Ui.Title);
         Ui.Icon(bar, "bet_coin.png", 0.945f, 0.14f, 0.99f, 0.86f);
         Ui.Shadowed(bar, "<b>" + N(LeagueHost.Money) + " CR</b>", T, Color.white, Color.black,
-            0.60f, 0.1f, 0.94f, 0.9f, TextAlignmentOptions.MidlineRight);
+            0.60f, 0.1f, 0.94f, 0.9f, TextAlignmentOptions.MidlineRight, Ui.Title);
 
         // The lamps: alternating bulbs chasing along the bottom and the top of the marquee.
         for (var edge = 0; edge < 2; edge++)
@@ -497,7 +497,7 @@ internal static class BetsPage
             {
                 BetState.Won => ("WON " + N(b.Payout) + "!", Ui.Good),
                 BetState.Lost => ("LOST", Ui.Live),
-                BetState.Push => ("STAKE BACK", Ui.Grey),
+                BetState.Void => ("STAKE BACK", Ui.Grey),
                 _ => ("OPEN", Ui.Ink),
             };
             Ui.Label(body, "<b>" + status + "</b>", S, col, .70f, bot + .082f, .995f, top, TextAlignmentOptions.MidlineRight);

@@ -449,8 +449,8 @@ public class LeagueNetApp : CruncherAppContent
         if (next == null) return "Playoffs";
         return next.Stage switch
         {
-            Stage.League => $"Round {next.Round}",
-            Stage.District => "District Series",
+            Stage.Regular => $"Round {next.Round}",
+            Stage.Semi => "District Series",
             _ => "Starch Series",
         };
     }

@@ -6,7 +6,7 @@ using GarroNex.Sim.League;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using static SyleRa.Ui;
+using static SyleRa.App.Ui;
 
 namespace SyleRa.App;
 
@@ -147,8 +147,8 @@ internal static class Pages
     /// </summary>
     private static string StageText(Fixture f) => f.Stage switch
     {
-        Stage.League => $"ROUND {f.Round}",
-        Stage.District => f.IsReplay ? "DISTRICT REPLAY" : "DISTRICT SERIES",
+        Stage.Regular => $"ROUND {f.Round}",
+        Stage.Semi => f.IsReplay ? "DISTRICT REPLAY" : "DISTRICT SERIES",
         _ => f.IsReplay ? "SERIES REPLAY" : "STARCH SERIES"
     };
 
@@ -341,8 +341,8 @@ internal static class Pages
 
     private static string PlayWord(PlayKind kind) => kind switch
     {
-        PlayKind.Single => "single", PlayKind.Double => "double", PlayKind.Triple => "triple", PlayKind.HomeRun => "home run",
-        PlayKind.DeadLob => "dead lob", _ => "out"
+        PlayKind.CheerSmall => "single", PlayKind.CheerMedium => "double", PlayKind.CheerLarge => "triple", PlayKind.Strike => "home run",
+        PlayKind.Boo => "dead lob", _ => "out"
     };
 
     // ---- Live --------------------------------------------------------------
@@ -652,7 +652,7 @@ internal static class Pages
         var rows = e.Standings();
         // The playoff place line sits under the fourth row for best-of-three play-offs, and under
         // the second row otherwise.
-        int cutoff = e.State.Config.Playoffs == PlayoffFormat.BestOfThree ? 4 : 2;
+        int cutoff = e.State.Config.Playoffs == PlayoffFormat.SemisAndFinal ? 4 : 2;
         for (int i = 0; i < rows.Count; i++)
         {
             var r = rows[i];
@@ -791,9 +791,9 @@ internal static class Pages
             switch (status.Absence)
             {
                 // Both injury kinds share one label, and so do both suspension kinds.
-                case AbsenceKind.InjuredSevere or AbsenceKind.InjuredMinor:
+                case AbsenceKind.Injury or AbsenceKind.SyncInjury:
                     line = $"<color=#8A5A00><b>INJURED {status.MatchesOut}</b></color>"; break;
-                case AbsenceKind.SuspendedSendOff or AbsenceKind.SuspendedFoul:
+                case AbsenceKind.Suspension or AbsenceKind.CigaretteSuspension:
                     line = $"<color=#B0281E><b>SUSPENDED {status.MatchesOut}</b></color>"; break;
                 default:
                     line = SeasonLine(e, p); break;
@@ -809,7 +809,7 @@ internal static class Pages
     /// <summary>
     /// "-" for a player with no stats yet or no matches played.
     /// </summary>
-    private static string SeasonLine(LeagueEngine e, Player p) =>
+    private static string SeasonLine(LeagueEngine e, GarroNex.Sim.Player p) =>
         e.State.Stats.TryGetValue(p.Id, out var s) && s.Matches != 0 ? $"{s.Batting.HomeRuns} HR {s.Batting.RunsBattedIn} RBI" : "-";
 
     internal static void Stats(Transform body, LeagueEngine e)
@@ -818,7 +818,7 @@ internal static class Pages
         var all = e.State.Stats.Select(kv => (Player: e.PlayerById(kv.Key), StatS: kv.Value))
             .Where(x => x.Player != null).ToList();
 
-        void Board(string title, IEnumerable<(Player Player, string Value)> top, float x0, float y0, float x1, float y1)
+        void Board(string title, IEnumerable<(GarroNex.Sim.Player Player, string Value)> top, float x0, float y0, float x1, float y1)
         {
             var box = Framed(body, "Board", Paper, false, x0, y0, x1, y1).Item2;
             var head = Panel(box, "Head", Mast, 0f, 0.76f, 1f, 1f);

@@ -320,7 +320,7 @@ internal static class Ui
     }
 
     /// <summary>A rectangle drawn as a solid colour. This is the whole style.</summary>
-    internal static RectTransform Panel(Transform parent, string name, Color colour, float x0, float y0, float x1, float y1)
+    internal static RectTransform Panel(Transform parent, string name, Color colour, float x0 = 0f, float y0 = 0f, float x1 = 1f, float y1 = 1f)
     {
         RectTransform rt = Rect(parent, name, x0, y0, x1, y1);
         Image img = rt.gameObject.AddComponent<Image>();
@@ -534,7 +534,7 @@ internal static class Ui
     internal static Sprite MakeIcon() => LoadSprite("leaguenet.png");
 
     /// <summary>An embedded picture, kept at its own proportions</summary>
-    internal static void Icon(Transform parent, string file, float x0, float y0, float x1, float y1)
+    internal static void Icon(Transform parent, string file, float x0 = 0f, float y0 = 0f, float x1 = 1f, float y1 = 1f)
     {
         Sprite art = LoadSprite(file);
         if (art == null) return;
