@@ -127,7 +127,7 @@ internal static class LeagueHost
         {
             // If a match is on the air its record is not committed yet, so the resume point is set just before its kick-off
             // and the match is played again when this save is loaded.
-            float last = Director.Live != null && !Director.Live.Committed ? Director.Live.SlotTime - 0.001f : _lastSlot;
+            float last = Director.Live != null && !Director.Live.Committed ? Director.Live.SlotTime - 0.03f : _lastSlot;
             // Written back exactly as it was read.
             float lastCity = _keptCitySlot;
 

@@ -415,8 +415,10 @@ public class CruncherAppContent : MonoBehaviour
     public virtual void PrintButton() { }
 }
 
+/// <summary>The mail app: its Exit button closes it.</summary>
 public class VMailApp : CruncherAppContent
 {
+    public override void OnSetup() => transform.Find("Exit")?.GetComponent<Button>()?.onClick.AddListener((Action)controller.OnAppExit);
 }
 
 /// <summary>A cruncher: opens an app's content on its screen and closes it again.</summary>

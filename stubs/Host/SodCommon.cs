@@ -53,6 +53,13 @@ namespace SOD.Common.Lib
             return Path.Combine(folder, fileName);
         }
 
+        /// <summary>A new process for the stand-in game: nothing listens to the events yet.</summary>
+        public static void Reset()
+        {
+            OnAfterNewGame = null;
+            OnBeforeLoad = OnAfterLoad = OnBeforeSave = OnBeforeDelete = null;
+        }
+
         public static void RaiseAfterNewGame() => OnAfterNewGame?.Invoke(null, EventArgs.Empty);
         public static void RaiseBeforeLoad(string filePath) => OnBeforeLoad?.Invoke(null, new SaveGameArgs(filePath));
         public static void RaiseAfterLoad(string filePath) => OnAfterLoad?.Invoke(null, new SaveGameArgs(filePath));

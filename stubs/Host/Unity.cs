@@ -444,6 +444,19 @@ namespace UnityEngine
             EndOfFrame();
         }
 
+        /// <summary>
+        /// A new process for the stand-in game: every live object is destroyed and forgotten, and
+        /// no key is held. Time goes on, as a real clock would.
+        /// </summary>
+        public static void Reset()
+        {
+            foreach (var o in Object.Live) o.Destroyed = true;
+            Object.Live.Clear();
+            Object.Doomed.Clear();
+            Pressed.Clear();
+            Down.Clear();
+        }
+
         /// <summary>Destroys what Destroy was given and forgets every destroyed object.</summary>
         public static void EndOfFrame()
         {
