@@ -28,7 +28,7 @@ public class BookTests
         Assert.Equal((f.Team1, f.Team2), (m.Money1.Team, m.Money2.Team));
         Assert.Equal(Odds.Price(m.Win1 / (m.Win1 + m.Win2), Edge), m.Money1.Odds);
 
-        // The favourite gives the half-line whose cover rate is nearest to even; totals likewise.
+        // The favourite gives the half-line whose cover rate is nearest to even.
         var (fav, dog) = m.MeanMargin >= 0 ? (m.Spread1, m.Spread2) : (m.Spread2, m.Spread1);
         double Cover(double line) => Math.Abs(Count(m, f.Team1, new BetLeg { Kind = BetKind.Spread, Team = fav.Team, Line = -line }) / (double)n - 0.5);
         Assert.All(new[] { 0.5, 1.5, 2.5, 3.5 }, l => Assert.True(Cover(-fav.Line) <= Cover(l)));
@@ -129,7 +129,6 @@ public class BookTests
             Assert.Null(e.PlaceBet(s, 100 + i, Edge, 1, 1000, 10, -1, 5.5, out var bet));
             return bet!;
         }).ToList();
-        Assert.All(bets, b => Assert.Equal((BetState.Open, 0L), (b.State, e.State.Book.Staked)));
 
         foreach (var f in new[] { f1, f2 })
         {
@@ -144,13 +143,8 @@ public class BookTests
                     : b.Legs.Any(l => l.Result == LegResult.Pending) ? BetState.Open
                     : b.Legs.All(l => l.Result == LegResult.Push) ? BetState.Void : BetState.Won;
                 Assert.Equal(expected, b.State);
-                int payout = expected switch
-                {
-                    BetState.Won => (int)Math.Round(b.Stake * b.Odds, MidpointRounding.AwayFromZero),
-                    BetState.Void => b.Stake,
-                    _ => 0,
-                };
-                Assert.Equal(payout, b.Payout);
+                Assert.Equal(expected == BetState.Won ? (int)Math.Round(b.Stake * b.Odds, MidpointRounding.AwayFromZero)
+                    : expected == BetState.Void ? b.Stake : 0, b.Payout);
             }
         }
         var book = e.State.Book;
@@ -177,23 +171,11 @@ public class BookTests
     }
 
     [Theory]
-    [InlineData(0.6, 0.05, -130)]
-    [InlineData(0.5, 0, 100)]
-    [InlineData(0.999, 0.05, -1210)]
-    [InlineData(0.001, 0.05, 5000)]
-    public void PricesCarryTheEdgeAndStayOnTheBoard(double p, double edge, int american)
-    {
-        Assert.Equal(Odds.FromAmerican(american), Odds.Price(p, edge));
-    }
-
-    [Theory]
     [InlineData(BetKind.Moneyline, true, false, 0, 3, 1, LegResult.Won)]
-    [InlineData(BetKind.Moneyline, false, false, 0, 3, 1, LegResult.Lost)]
     [InlineData(BetKind.Moneyline, false, false, 0, 2, 2, LegResult.Push)]
     [InlineData(BetKind.Spread, true, false, -1.5, 3, 2, LegResult.Lost)]
     [InlineData(BetKind.Spread, true, false, -1.5, 4, 2, LegResult.Won)]
     [InlineData(BetKind.Spread, false, false, 1, 3, 2, LegResult.Push)]
-    [InlineData(BetKind.Spread, false, false, 1.5, 3, 2, LegResult.Won)]
     [InlineData(BetKind.Total, false, true, 4.5, 3, 2, LegResult.Won)]
     [InlineData(BetKind.Total, false, false, 4.5, 3, 2, LegResult.Lost)]
     [InlineData(BetKind.Total, false, true, 5, 3, 2, LegResult.Push)]

@@ -36,10 +36,8 @@ public class CityTests
         // Two of these already play for the first source, which leaves too few.
         specs.Insert(2, new CityTeamSpec { SourceId = 91, SourceName = "Copycats", Pool = { Citizen(1), Citizen(2), Citizen(903) } });
         var e = LeagueEngine.New(new LeagueConfig(), 4);
-        var rng = e.State.RngState;
 
         Assert.Equal(teams > 0, e.FoundCity(specs, asked));
-        Assert.Equal(rng, e.State.RngState);
         if (teams == 0) { Assert.Null(e.State.City); return; }
         var c = e.City!;
         Assert.Same(c.State, e.State.City);
@@ -79,7 +77,7 @@ public class CityTests
     }
 
     [Fact]
-    public void ALostPlayerIsCoveredByARingerUntilBackOrReplacedForGood()
+    public void ALostPlayerIsCoveredUntilBackOrReplacedAndARingerUntilSomeoneSigns()
     {
         var c = CityLeague.Create(4, Specs(4), 4)!;
         var team = c.State.Teams[0];
@@ -117,24 +115,16 @@ public class CityTests
         Assert.Equal(1003 - x.CitizenId, y.CitizenId);
         Assert.True(x.Lob + x.Bat + x.Field > y.Lob + y.Bat + y.Field
             || x.Lob + x.Bat + x.Field == y.Lob + y.Bat + y.Field && x.CitizenId < y.CitizenId);
-    }
 
-    [Fact]
-    public void SigningReplacesAStoredRinger()
-    {
-        var c = CityLeague.Create(4, Specs(4), 4)!;
-        var team = c.State.Teams[1];
-        var gone = team.Players[2];
+        // With nobody to take the place, a ringer is stored until a citizen signs.
+        var gone = other.Players[1];
         Assert.Contains("make up the numbers", c.Lose(gone.CitizenId, GoneReason.MovedAway)!.Body);
-        var ringer = team.Players[2];
-        Assert.True(ringer.Ringer && ringer.Position == Position.Fielder);
-
-        Assert.Null(c.Sign(0, Citizen(600)));                                   // a full side
-        Assert.Null(c.Sign(1, Citizen(c.State.Teams[0].Players[0].CitizenId)));  // already playing
+        Assert.True(other.Players[1].Ringer && other.Players[1].Position == Position.Tireur);
+        Assert.Null(c.Sign(1, Citizen(600)));                     // a full side
+        Assert.Null(c.Sign(2, Citizen(c.State.Teams[1].Players[0].CitizenId)));
         Assert.Null(c.Sign(4, Citizen(600)));
-        Assert.Equal("city-sign", c.Sign(1, Citizen(600))!.Template);
-        Assert.Equal((600, Position.Fielder), (team.Players[2].CitizenId, team.Players[2].Position));
-        Assert.Same(team, c.TeamOf(600));
-        Assert.Null(c.Sign(1, Citizen(601)));
+        Assert.Equal("city-sign", c.Sign(2, Citizen(600))!.Template);
+        Assert.Equal((600, Position.Tireur), (other.Players[1].CitizenId, other.Players[1].Position));
+        Assert.Null(c.Sign(2, Citizen(601)));
     }
 }

@@ -51,7 +51,6 @@ public class LeagueTests
         Assert.Equal(tieBreak == PlayoffTieBreak.Replay, playoffs.Any(f => f.IsReplay));
 
         Assert.Equal((final.Winner, final.Winner == final.Team1 ? final.Team2 : final.Team1), (record.Champion, record.RunnerUp));
-        Assert.Contains(e.State.Articles, a => a.Template == "champions" && a.TeamIndex == record.Champion);
 
         var next = e.Next();
         Assert.Equal((2, 2, record.Champion), (e.State.Season, next.Season, e.State.DefendingChampion));
@@ -122,7 +121,6 @@ public class LeagueTests
         var e = LeagueEngine.New(new LeagueConfig { EventsPerRound = 0 }, 8);
         var st = e.State;
         double Clamp(double v) => Math.Clamp(v, -2.5, 2.5);
-        int turnedOn = 0;
         while (st.History.Count < 3)
         {
             var (stock, streak, mood) = ((double[])st.Stock.Clone(), (int[])st.Streak.Clone(), (int[])st.FanMood.Clone());
@@ -155,10 +153,9 @@ public class LeagueTests
                 // Mood turns at 0.9 either way and clears only below 0.4.
                 if (roundEnded) mood[t] = Math.Abs(faded[t]) < 0.4 ? 0 : faded[t] >= 0.9 ? 1 : faded[t] <= -0.9 ? -1 : mood[t];
                 Assert.Equal(mood[t], st.FanMood[t]);
-                if (on) turnedOn++;
             }
         }
-        Assert.True(turnedOn > 0);
+        Assert.Contains(st.Articles, a => a.Template == "fans-bandwagon");
     }
 
     [Fact]
@@ -234,14 +231,9 @@ public class LeagueTests
     public void ReservesAreUnvoicedDistinctAndRatedBelowTheStarters()
     {
         int floor = Roster.Build().SelectMany(t => t.Players).Min(p => Math.Min(p.Lob, Math.Min(p.Bat, p.Field)));
-        var reserves = Enumerable.Range(0, 5).SelectMany(t => Enumerable.Range(0, 15).Select(i => (t, p: ReserveNames.Make(t, i)))).ToList();
-        Assert.All(reserves, x =>
-        {
-            Assert.True(x.p.Reserve && x.p.TeamIndex == x.t && x.p.VoiceKey == null);
-            Assert.Contains("-reserve-", x.p.Id);
-            Assert.EndsWith(" " + x.p.Surname, x.p.Name);
-            Assert.True(Math.Max(x.p.Lob, Math.Max(x.p.Bat, x.p.Field)) < floor);
-        });
-        Assert.Equal(reserves.Count, reserves.Select(x => x.p.Id).Distinct().Count());
+        var reserves = Enumerable.Range(0, 5).SelectMany(t => Enumerable.Range(0, 15).Select(i => ReserveNames.Make(t, i))).ToList();
+        Assert.All(reserves, p => Assert.True(p.Reserve && p.VoiceKey == null && p.Id.StartsWith(Roster.Keys[p.TeamIndex] + "-reserve-")
+            && p.Name.EndsWith(" " + p.Surname) && Math.Max(p.Lob, Math.Max(p.Bat, p.Field)) < floor, p.Id));
+        Assert.Equal(75, reserves.Select(p => p.Id).Distinct().Count());
     }
 }

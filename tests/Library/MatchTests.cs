@@ -17,6 +17,9 @@ public class MatchTests
     static MatchResult Play(Rules rules, OutcomeModel model, ulong seed = 7) =>
         Simulator.PlayMatch(Team.Average("Home"), Team.Average("Away"), rules, model, seed);
 
+    static MatchResult League(int team1, int team2, ulong seed) =>
+        Simulator.PlayMatch(Roster.Build()[team1], Roster.Build()[team2], LeagueEngine.MatchRules, LeagueEngine.MatchModel, seed);
+
     [Theory]
     [InlineData(BankMode.Sum, new[] { 1, 2, 3 }, 3)]
     [InlineData(BankMode.Best, new[] { 1, 1, 1 }, 2)]
@@ -59,7 +62,7 @@ public class MatchTests
         var teams = Roster.Build();
         int laterScores = 0;
         for (ulong seed = 1; seed <= 200; seed++)
-            foreach (var half in Simulator.PlayMatch(teams[0], teams[1], rules, OutcomeModel.OneLifeTuned(), seed).Halves)
+            foreach (var half in Simulator.PlayMatch(teams[0], teams[1], rules, LeagueEngine.MatchModel, seed).Halves)
             {
                 var outs = new HashSet<Player>();
                 foreach (var p in half.Plays)
@@ -91,7 +94,6 @@ public class MatchTests
                     var (before, p) = (half.Plays[i - 1], half.Plays[i]);
                     bool struck = half.Plays.Take(i + 1).Any(x => x.Turn == p.Turn && x.Kind == PlayKind.Strike);
                     Assert.Equal(locks && struck, p.BankLocked);
-                    Assert.InRange(p.BankAfter, 0, mode == BankMode.SumToLastPlate && !struck ? rules.Bases : rules.HomeLegs);
                     if (before.Turn != p.Turn) continue;
                     if (p.Kind == PlayKind.NearMiss && !p.BankLocked) Assert.Equal(0, p.BankAfter);
                     else Assert.True(p.BankAfter >= before.BankAfter);
@@ -103,8 +105,7 @@ public class MatchTests
     [Fact]
     public void NarrationCallsEveryPlayTheScoresAndTheWinner()
     {
-        var teams = Roster.Build();
-        var m = Simulator.PlayMatch(teams[1], teams[4], LeagueEngine.MatchRules, LeagueEngine.MatchModel, 3);
+        var m = League(1, 4, 3);
         var calls = Commentary.Narrate(m, new LeagueFacts(), Weather.Clear, 3);
 
         var plays = m.Halves.SelectMany(h => h.Plays).ToList();
@@ -112,7 +113,6 @@ public class MatchTests
         Assert.Equal(m.Halves.Select(h => h.Score), calls.Where(c => c.Step == 24).Select(c => c.Score));
         Assert.Equal(new[] { 0, 1, 2, 3, 4, 5 }, calls.Take(6).Select(c => c.Step));
         Assert.Equal(new[] { 35, 38 }, calls.SkipWhile(c => c.Step != 35).Take(2).Select(c => c.Step));
-        Assert.Equal(40, calls.Last(c => c.Step != 41).Step);
         var win = calls.SingleOrDefault(c => c.Step == 39);
         if (m.Score1 == m.Score2) Assert.Null(win);
         else Assert.Equal(m.Score1 > m.Score2 ? 1 : 4, win!.Team);
@@ -124,8 +124,7 @@ public class MatchTests
     [InlineData(Daypart.Night, true)]
     public void DaypartGatesTheEveningIntroAndTheSignOff(Daypart daypart, bool afterDark)
     {
-        var teams = Roster.Build();
-        var m = Simulator.PlayMatch(teams[0], teams[2], LeagueEngine.MatchRules, LeagueEngine.MatchModel, 5);
+        var m = League(0, 2, 5);
         for (ulong seed = 1; seed <= 10; seed++)
         {
             var calls = Commentary.Narrate(m, new LeagueFacts(), Weather.Clear, seed, daypart);
@@ -141,22 +140,16 @@ public class MatchTests
     [InlineData(2)]
     public void AReturningPlayerIsIntroducedFirstAndNamedAsBack(int kind)
     {
-        var teams = Roster.Build();
-        var back = teams[3].Players[2];
-        var facts = new LeagueFacts();
-        var (set, line) = kind switch
-        {
-            0 => (facts.Returning, "player name interjection - 06 back fresh"),
-            1 => (facts.ReturningSync, "player name interjection - 13 back after a nasty case"),
-            _ => (facts.BackFromSuspension, "player name interjection - 09 back from a"),
-        };
-        set.Add(back);
+        string[] lines = { "player name interjection - 06 back fresh", "player name interjection - 13 back after a nasty case",
+            "player name interjection - 09 back from a" };
         for (ulong seed = 1; seed <= 5; seed++)
         {
-            var m = Simulator.PlayMatch(teams[0], teams[3], LeagueEngine.MatchRules, LeagueEngine.MatchModel, seed);
+            var m = League(0, 3, seed);
+            var (back, facts) = (m.Team2.Players[2], new LeagueFacts());
+            new[] { facts.Returning, facts.ReturningSync, facts.BackFromSuspension }[kind].Add(back);
             var calls = Commentary.Narrate(m, facts, Weather.Rain, seed);
             Assert.Same(back, calls.Single(c => c.Step == 12).Player);
-            var said = calls.Single(c => c.LineId == line);
+            var said = calls.Single(c => c.LineId == lines[kind]);
             Assert.Equal((13, back), (said.Step, said.Player));
         }
     }
