@@ -96,7 +96,7 @@ public sealed partial class World
     /// What a fresh process would find: no objects, listeners, dialogs or plug-ins, and none of
     /// the plug-in's Harmony patches. What the plug-in keeps for the life of a process (its log
     /// file, its once-only LeagueNet install, the league, the match on air and its sound at the
-    /// cruncher) is put back as a new process has it.
+    /// cruncher, its caches and timers) is put back as a new process has it.
     /// </summary>
     private static void NewProcess()
     {
@@ -108,10 +108,18 @@ public sealed partial class World
         FieldInfo Field(string type, string name) =>
             typeof(Plugin).Assembly.GetType("SyleRa." + type)?.GetField(name, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
         (Field("Plugin", "_file")?.GetValue(null) as IDisposable)?.Dispose();
-        foreach (var (type, name, value) in new (string, string, object)[] { ("Plugin", "_file", null), ("App.AppInstaller", "_done", false),
-                     ("LeagueHost", "Engine", null), ("Director", "Live", null), ("Director", "_cruncherSound", null) })
-            Field(type, name)?.SetValue(null, value);
+        // Each static field goes back to the value it had before any plug-in code ran (taken the
+        // first time), and each collection the plug-in keeps in a read-only field is emptied.
+        var statics = typeof(Plugin).Assembly.GetTypes().Where(t => !t.ContainsGenericParameters)
+            .SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)).Where(f => !f.IsLiteral).ToList();
+        _fresh ??= statics.Where(f => !f.IsInitOnly).ToDictionary(f => f, f => f.GetValue(null));
+        foreach (var (field, value) in _fresh) field.SetValue(null, value);
+        foreach (var field in statics.Where(f => f.IsInitOnly && !f.FieldType.IsArray))
+            field.FieldType.GetMethod("Clear", Type.EmptyTypes)?.Invoke(field.GetValue(null), null);
     }
+
+    /// <summary>The plug-in's static fields as a fresh process has them.</summary>
+    private static Dictionary<FieldInfo, object> _fresh;
 
     // ---- frames -----------------------------------------------------------------------------
 
