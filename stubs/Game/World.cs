@@ -248,24 +248,30 @@ public sealed partial class World
     {
         if (Cruncher.currentContent == null) return _desktop.Count > 0 ? "(no app open) " + Desktop() : "(not at the computer)";
         var lines = new List<string>();
-        foreach (var (button, label) in Visible(Cruncher.currentContent.transform))
-            if (lines.Count == 0 || lines[^1] != (button == null ? label : $"[{label}]")) lines.Add(button == null ? label : $"[{label}]");
+        string last = null;
+        foreach (var (button, label, at) in Visible(Cruncher.currentContent.transform))
+        {
+            // A shadowed label is the same text twice in the same place: it shows once.
+            if (last != label + at) lines.Add(button == null ? label : $"[{label}]");
+            last = label + at;
+        }
         return string.Join("\n", lines);
     }
 
     /// <summary>The visible labels and buttons under t, in screen order; a button's label is the text inside it.</summary>
-    private static IEnumerable<(Button, string)> Visible(Transform t)
+    private static IEnumerable<(Button, string, string)> Visible(Transform t)
     {
         if (!t.gameObject.activeSelf) yield break;
         var button = t.GetComponent<Button>();
         if (button != null)
         {
             var label = string.Join(" ", button.GetComponentsInChildren<TextMeshProUGUI>().Select(Parsed).Where(s => s.Length > 0).Distinct());
-            yield return (button, label);
+            yield return (button, label, "");
             yield break;
         }
         var text = t.GetComponent<TextMeshProUGUI>();
-        if (text != null && text.enabled && Parsed(text).Length > 0) yield return (null, Parsed(text));
+        if (text != null && text.enabled && Parsed(text).Length > 0)
+            yield return (null, Parsed(text), $"{text.rectTransform.anchorMin.x},{text.rectTransform.anchorMin.y},{text.rectTransform.anchorMax.x}");
         for (int i = 0; i < t.childCount; i++)
             foreach (var item in Visible(t.GetChild(i))) yield return item;
     }
@@ -285,7 +291,7 @@ public sealed partial class World
         var hits = Visible(Cruncher.currentContent.transform).Where(x => x.Item1 != null && Rank(x.Item2) < 3)
             .GroupBy(x => Rank(x.Item2)).OrderBy(g => g.Key).FirstOrDefault()?.ToList() ?? new();
         if (hits.Count < n || n < 1) return $"no button '{text}'{(n > 1 ? " #" + n : "")} on the screen";
-        var (button, label) = hits[n - 1];
+        var (button, label, _) = hits[n - 1];
         var sound = button.GetComponent<ComputerOSUIComponent>()?.sfx;
         if (sound != null) AudioController.Instance.Play2DSound(sound);
         button.onClick.Invoke();
