@@ -63,9 +63,7 @@ public class SessionData : MonoBehaviour
                 showStartedAt = Now;
                 dynamicShowActive = currentShow.dynamicClips.Count > 0;
                 clipIndex = 0;
-                currentDynamicClip = null;
-                currentDynamicEvent = null;
-                currentDynamicAudio = null;
+                ClearClip();
                 appliedParameters.Clear();
                 OnAir?.Invoke(this, "on air: " + currentShow.name);
             }
@@ -127,9 +125,7 @@ public class SessionData : MonoBehaviour
         {
             int jump = played ? clip.jumpIfPlayed : clip.jumpOtherwise;
             clipIndex = jump >= 0 ? jump : clipIndex + 1;
-            currentDynamicClip = null;
-            currentDynamicEvent = null;
-            currentDynamicAudio = null;
+            ClearClip();
             if (clipIndex >= currentShow.dynamicClips.Count) End();
         }
 
@@ -139,6 +135,11 @@ public class SessionData : MonoBehaviour
             currentShow = null;
             dynamicShowActive = false;
             clipIndex = 0;
+            ClearClip();
+        }
+
+        private void ClearClip()
+        {
             currentDynamicClip = null;
             currentDynamicEvent = null;
             currentDynamicAudio = null;
@@ -226,10 +227,9 @@ public class AudioController : MonoBehaviour
         public AudioEvent eventPreset;
         public Vector3 position;
         public SessionData.TelevisionChannel isBroadcast;
-        /// <summary>The line a broadcast loop carries now.</summary>
-        public AudioEvent playing;
 
-        public void UpdateDynamicClip() => playing = isBroadcast?.currentDynamicAudio ?? playing;
+        /// <summary>Takes up the line the broadcast plays now: the stand-in plays no audio.</summary>
+        public void UpdateDynamicClip() { }
     }
 
     public Il2Cpp.List<LoopingSoundInfo> loopingSounds = new();

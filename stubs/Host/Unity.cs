@@ -12,11 +12,7 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags
-    {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61,
-    }
+    public enum HideFlags { None = 0, DontUnloadUnusedAsset = 1, HideAndDontSave = 2 }
 
     public class Object : Il2CppObjectBase
     {
@@ -458,7 +454,7 @@ namespace UnityEngine
         }
 
         /// <summary>Destroys what Destroy was given and forgets every destroyed object.</summary>
-        public static void EndOfFrame()
+        private static void EndOfFrame()
         {
             while (Object.Doomed.Count > 0)
             {
@@ -608,9 +604,9 @@ namespace UnityEngine
 
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum TextureFormat { RGBA32, ARGB32, RGB24, Alpha8 }
-    public enum RenderTextureFormat { ARGB32, Default }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum TextureFormat { RGBA32 }
+    public enum RenderTextureFormat { ARGB32 }
+    public enum RenderTextureReadWrite { Linear }
 
     public class Texture : Object
     {
@@ -638,10 +634,9 @@ namespace UnityEngine
         }
 
         public TextureFormat format { get; }
-        public bool isReadable { get; private set; } = true;
-
         public void SetPixels(Color[] colors) => Array.Copy(colors, Pixels, Math.Min(colors.Length, Pixels.Length));
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) => isReadable &= !makeNoLongerReadable;
+        /// <summary>Sends the pixels to the graphics card: the stand-in has none.</summary>
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
 
         /// <summary>Copies a block of the active render texture into this one at (destX, destY).</summary>
         public void ReadPixels(Rect source, int destX, int destY)
@@ -703,12 +698,8 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
-            => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture };
     }
 
     public sealed class Shader : Object

@@ -74,21 +74,21 @@ namespace UnityEngine.UI
 
 namespace TMPro
 {
-    public enum VerticalAlignmentOptions { Top = 0x100, Middle = 0x200, Bottom = 0x400, Baseline = 0x800, Midline = 0x1000 }
+    public enum VerticalAlignmentOptions { Top = 0x10, Bottom = 0x40 }
 
-    /// <summary>A horizontal flag (left 0x1, centre 0x2, right 0x4) with a VerticalAlignmentOptions flag.</summary>
+    /// <summary>
+    /// A horizontal flag (left 0x1, centre 0x2, right 0x4) with a vertical one: top 0x10, middle
+    /// 0x20, bottom 0x40 or midline 0x80.
+    /// </summary>
     public enum TextAlignmentOptions
     {
-        TopLeft = 0x101, Top = 0x102, TopRight = 0x104,
-        Left = 0x201, Center = 0x202, Right = 0x204,
-        BottomLeft = 0x401, Bottom = 0x402, BottomRight = 0x404,
-        MidlineLeft = 0x1001, Midline = 0x1002, MidlineRight = 0x1004,
+        TopLeft = 0x11, Left = 0x21, Center = 0x22, Right = 0x24,
+        BottomLeft = 0x41, BottomRight = 0x44, MidlineLeft = 0x81, MidlineRight = 0x84,
     }
 
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate }
+    public enum TextOverflowModes { Overflow, Ellipsis, Truncate }
 
-    [Flags]
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, UpperCase = 16, SmallCaps = 32 }
+    public enum FontStyles { Normal }
 
     public enum AtlasPopulationMode { Static, Dynamic }
 
