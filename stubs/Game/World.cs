@@ -93,7 +93,7 @@ public sealed partial class World
     }
 
     /// <summary>
-    /// What a fresh process would find: no objects, listeners, dialogs or plug-ins, and none of
+    /// What a fresh process would find: no objects, listeners, dialogs, text entries or plug-ins, and none of
     /// the plug-in's Harmony patches. What the plug-in keeps for the life of a process (its log
     /// file, its once-only LeagueNet install, the league, the match on air and its sound at the
     /// cruncher, its caches and timers) is put back as a new process has it.
@@ -103,6 +103,7 @@ public sealed partial class World
         Frame.Reset();
         SaveGame.Reset();
         Lib.Dialogs.Registered.Clear();
+        Lib.DdsStrings.Clear();
         Chainloader.Plugins.Clear();
         new Harmony(Plugin.Guid).UnpatchAll(Plugin.Guid);
         FieldInfo Field(string type, string name) =>
@@ -265,18 +266,22 @@ public sealed partial class World
         var button = t.GetComponent<Button>();
         if (button != null)
         {
-            var label = string.Join(" ", button.GetComponentsInChildren<TextMeshProUGUI>().Select(Parsed).Where(s => s.Length > 0).Distinct());
+            // Every text inside shows as drawn, but a shadowed one (the same text twice in the same place) shows once.
+            var texts = button.GetComponentsInChildren<TextMeshProUGUI>().Where(x => Parsed(x).Length > 0).ToList();
+            var label = string.Join(" ", texts.Where((x, i) => i == 0 || Parsed(x) + At(x) != Parsed(texts[i - 1]) + At(texts[i - 1])).Select(Parsed));
             yield return (button, label, "");
             yield break;
         }
         var text = t.GetComponent<TextMeshProUGUI>();
         if (text != null && text.enabled && Parsed(text).Length > 0)
-            yield return (null, Parsed(text), $"{text.rectTransform.anchorMin.x},{text.rectTransform.anchorMin.y},{text.rectTransform.anchorMax.x}");
+            yield return (null, Parsed(text), At(text));
         for (int i = 0; i < t.childCount; i++)
             foreach (var item in Visible(t.GetChild(i))) yield return item;
     }
 
     private static string Parsed(TextMeshProUGUI t) => t.GetParsedText().Replace('\n', ' ').Trim();
+
+    private static string At(TextMeshProUGUI t) => $"{t.rectTransform.anchorMin.x},{t.rectTransform.anchorMin.y},{t.rectTransform.anchorMax.x}";
 
     /// <summary>
     /// Clicks the n-th visible button whose label holds the text (labels that are the text, then

@@ -99,8 +99,6 @@ namespace BepInEx
                     catch (Exception e) { Log.LogError($"Error loading [{info.Name} {info.Version}]: {e}"); }
                 }
             }
-            foreach (var type in waiting)
-                Log.LogError($"Could not load [{type.GetCustomAttribute<BepInPlugin>().Name}]: its dependencies depend on it");
             return loaded;
         }
     }
@@ -181,20 +179,17 @@ namespace BepInEx.Configuration
         private readonly List<ConfigEntryBase> _entries = new();
         private readonly Dictionary<(string, string), string> _stored = new();
 
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
+        public ConfigFile(string configPath, BepInPlugin ownerMetadata = null)
         {
             ConfigFilePath = configPath;
             _owner = ownerMetadata;
             Reload();
-            if (saveOnInit) Save();
         }
 
         public string ConfigFilePath { get; }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var had = _entries.OfType<ConfigEntry<T>>().FirstOrDefault(e => e.Section == section && e.Key == key);
-            if (had != null) return had;
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
             if (_stored.TryGetValue((section, key), out var text))
             {
@@ -274,7 +269,7 @@ namespace BepInEx.Unity.IL2CPP
         {
             var info = GetType().GetCustomAttribute<BepInPlugin>();
             Log = new ManualLogSource(info?.Name ?? GetType().Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, (info?.GUID ?? GetType().Name) + ".cfg"), false, info);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, (info?.GUID ?? GetType().Name) + ".cfg"), info);
         }
 
         public ManualLogSource Log { get; }

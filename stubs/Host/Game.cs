@@ -112,7 +112,7 @@ public class SessionData : MonoBehaviour
             if (e.OrConditions == null || e.OrConditions.Count == 0) return true;
             bool Met(BroadcastPreset.DynamicShowCondition c)
                 => appliedParameters.Any(p => p.paramType == c.paramType && Math.Abs(p.value - c.value) < 0.01f);
-            return e.conditionMode == BroadcastPreset.ConditionMode.All ? e.OrConditions.All(Met) : e.OrConditions.Any(Met);
+            return e.OrConditions.Any(Met);
         }
 
         private void Apply(BroadcastPreset.ShowParamType type, float value)
@@ -162,7 +162,7 @@ public class BroadcastPreset : ScriptableObject
     public Il2Cpp.List<DynamicClip> dynamicClips = new();
 
     public enum ShowParamType { team1, team2, BlueSubmatch, RedSubmatch, ShowHasEnded, ReactorCritStage }
-    public enum ConditionMode { Any, All }
+    public enum ConditionMode { Any }
 
     /// <summary>
     /// One step of a dynamic show. After it the show goes on at jumpIfPlayed when an event played,
@@ -218,8 +218,6 @@ public class AudioController : MonoBehaviour
 
     public class FMODParam
     {
-        public string name;
-        public float value;
     }
 
     public class LoopingSoundInfo : Il2CppObjectBase
@@ -459,9 +457,9 @@ public class DesktopApp : MonoBehaviour
     public CruncherAppPreset preset;
     public string label;
 
-    /// <summary>Labels the app from the game's text table ("computer", its name in lower case).</summary>
+    /// <summary>Labels the app from the game's text table ("computer", its name in lower case); no entry, no label.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnSetup() => label = Lib.DdsStrings.Get("computer", preset.name.ToLowerInvariant()) ?? preset.name;
+    public void OnSetup() => label = Lib.DdsStrings.Get("computer", preset.name.ToLowerInvariant());
 }
 
 public class ComputerAutoTextController : MonoBehaviour

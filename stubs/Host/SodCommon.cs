@@ -96,11 +96,7 @@ namespace SOD.Common.Helpers
         public void Speak(Human speaker, string text, bool shout = false)
             => Console.WriteLine($"[says] {speaker?.GetCitizenName()}: \"{text}\"");
 
-        internal void Register(CustomDialog dialog)
-        {
-            Registered.RemoveAll(d => d.Name == dialog.Name);
-            Registered.Add(dialog);
-        }
+        internal void Register(CustomDialog dialog) => Registered.Add(dialog);
     }
 
     /// <summary>The game's text tables, by dictionary and key.</summary>
@@ -112,6 +108,9 @@ namespace SOD.Common.Helpers
 
         /// <summary>The text under that key, or null.</summary>
         public string Get(string dictionary, string key) => _entries.TryGetValue((dictionary, key), out var v) ? v : null;
+
+        /// <summary>A new process for the stand-in game: no entries yet.</summary>
+        public void Clear() => _entries.Clear();
     }
 }
 

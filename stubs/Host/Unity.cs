@@ -4,6 +4,7 @@
 using System.Collections;
 using System.Globalization;
 using System.Reflection;
+using Il2CppInterop.Runtime.Injection;
 using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
@@ -88,12 +89,27 @@ namespace UnityEngine
             foreach (var child in go.transform._children) Collect(child.gameObject, into);
         }
 
+        /// <summary>
+        /// A script type registered through ClassInjector is made anew through its (IntPtr)
+        /// constructor, as the host does: its field initializers run and only the engine's and the
+        /// game's own fields are copied. Any other object is copied field by field.
+        /// </summary>
         private Object Copy()
         {
-            var c = (Object)MemberwiseClone();
-            c.Pointer = NewPointer();
+            Object c;
+            if (ClassInjector.Registered.Contains(GetType()))
+            {
+                c = (Object)GetType().GetConstructor(new[] { typeof(IntPtr) }).Invoke(new object[] { NewPointer() });
+                foreach (var f in Fields(GetType()))
+                    if (f.DeclaringType.Assembly == typeof(Object).Assembly) f.SetValue(c, f.GetValue(this));
+            }
+            else
+            {
+                c = (Object)MemberwiseClone();
+                c.Pointer = NewPointer();
+                Live.Add(c);
+            }
             if (c is MonoBehaviour b) b.Started = false;
-            Live.Add(c);
             return c;
         }
 
@@ -420,7 +436,7 @@ namespace UnityEngine
         public static void Press(KeyCode key) => Pressed.Add(key);
 
         /// <summary>
-        /// Advances Time by seconds (scaled by timeScale for time and deltaTime), runs Start and
+        /// Advances Time by seconds (scaled by timeScale for time), runs Start and
         /// Update on every active, enabled MonoBehaviour, then removes the destroyed objects. An
         /// exception in a script is printed and the frame goes on.
         /// </summary>
@@ -469,7 +485,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; private set; }
-        public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
@@ -478,8 +493,7 @@ namespace UnityEngine
         internal static void Advance(float seconds)
         {
             unscaledDeltaTime = seconds;
-            deltaTime = seconds * timeScale;
-            time += deltaTime;
+            time += seconds * timeScale;
             unscaledTime += seconds;
             realtimeSinceStartup += seconds;
         }

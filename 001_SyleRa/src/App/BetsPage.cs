@@ -491,7 +491,7 @@ internal static class BetsPage
             if (k % 2 == 1) Ui.Panel(body, "Zebra", Ui.PaperDark, 0, bot, 1, top);   // zebra stripes under the record
             var b = shown[k];
             var tag = b.Legs.Count == 1 ? "SINGLE" : $"PARLAY x{b.Legs.Count}";   // one pick is a single
-            Ui.Label(body, $"<b>#{b.Id} {tag}</b> · {b.Stake} AT {Odds.Format(b.Odds)}", S, Ui.Ink, .005f, bot + .082f, .72f, top,
+            Ui.Label(body, $"<b>#{b.Id} {tag}</b> · {b.Stake}" + (b.State == BetState.Void ? "" : $" AT {Odds.Format(b.Odds)}"), S, Ui.Ink, .005f, bot + .082f, .72f, top,
                 TextAlignmentOptions.MidlineLeft);
             var (status, col) = b.State switch
             {

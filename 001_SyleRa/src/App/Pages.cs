@@ -650,7 +650,7 @@ internal static class Pages
         HRule(body, 0.9f, 0f, 1f);
 
         var rows = e.Standings();
-        // The playoff place line sits under the fourth row for best-of-three play-offs, and under
+        // The playoff place line sits under the fourth row for semi-finals and a final, and under
         // the second row otherwise.
         int cutoff = e.State.Config.Playoffs == PlayoffFormat.SemisAndFinal ? 4 : 2;
         for (int i = 0; i < rows.Count; i++)

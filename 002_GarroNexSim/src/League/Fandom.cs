@@ -13,9 +13,9 @@ public static class Fandom
     public static ulong CityKey(string seed)
     {
         ulong h = 14695981039346656037UL;
-        foreach (char c in seed ?? "")
+        foreach (char c in seed)
             h = (h ^ c) * 1099511628211UL;
-        return Rng.Mix(h, (ulong)(seed ?? "").Length);
+        return Rng.Mix(h, (ulong)seed.Length);
     }
 
     /// <summary>The citizen's fixed draw number k, in [0, 1).</summary>
@@ -32,7 +32,7 @@ public static class Fandom
         double u = Draw(cityKey, humanId, 0);
         place = 0;
         if (u < neutralShare) return -1;
-        double r = (u - Math.Max(0, neutralShare)) / (1 - Math.Max(0, neutralShare)) * 5;
+        double r = (u - neutralShare) / (1 - neutralShare) * 5;
         int team = Math.Min(4, (int)r);
         place = r - team;
         return team;
@@ -53,13 +53,13 @@ public static class Fandom
     public static int TeamOf(ulong cityKey, int humanId, double neutralShare, double[] stock, double swing, double dieHards)
     {
         int team = Base(cityKey, humanId, neutralShare, out double place);
-        if (team < 0 || stock == null || swing == 0 || Draw(cityKey, humanId, 2) < dieHards)
+        if (team < 0 || stock == null || Draw(cityKey, humanId, 2) < dieHards)
             return team;
 
         var share = new double[5];
         double total = 0;
         for (int t = 0; t < 5; t++)
-            total += share[t] = Math.Exp(swing * (t < stock.Length ? stock[t] : 0));
+            total += share[t] = Math.Exp(swing * stock[t]);
         for (int t = 0; t < 5; t++)
             share[t] /= total;
         if (place < share[team] * 5)
@@ -113,8 +113,8 @@ public static class Fandom
     static string Short(int team) => Roster.ShortNames[team];
 
     /// <summary>
-    /// The team's side of a fixture: 1 won, -1 lost, 0 drawn; us and them are the scores, ours
-    /// first, and opp the other team.
+    /// The team's side of a fixture by its score: 1 won, -1 lost, 0 level (a playoff settled on a
+    /// tie-break is a draw for both); us and them are the scores, ours first, and opp the other team.
     /// </summary>
     static int Side(Fixture f, int team, out int us, out int them, out int opp)
     {
@@ -122,7 +122,7 @@ public static class Fandom
         us = first ? f.Score1 : f.Score2;
         them = first ? f.Score2 : f.Score1;
         opp = first ? f.Team2 : f.Team1;
-        return f.Winner < 0 ? 0 : f.Winner == team ? 1 : -1;
+        return Math.Sign(us - them);
     }
 
     /// <summary>
@@ -165,12 +165,12 @@ public static class Fandom
     /// lively the exchange is: 5 for fans of the two sides of a decisive result, 3 for fans of
     /// one team after a win or loss or of the two sides after a draw, 2 for a fan of another
     /// team or of one team after a draw, 1 for a listener with no team. Weight is 0 and the
-    /// result null when the speaker's team did not play last or it is not played.
+    /// result null when the speaker's team did not play in it.
     /// </summary>
     public static (string, string)? Exchange(Fixture last, int speakerTeam, int listenerTeam, ulong seed, ref int weight)
     {
         weight = 0;
-        if (last == null || !last.Played || speakerTeam < 0 || (last.Team1 != speakerTeam && last.Team2 != speakerTeam))
+        if (last.Team1 != speakerTeam && last.Team2 != speakerTeam)
             return null;
 
         int result = Side(last, speakerTeam, out int us, out int them, out int opp);
