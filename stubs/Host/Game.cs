@@ -336,11 +336,9 @@ public class GameplayController : MonoBehaviour
 
 public class MainMenuController : MonoBehaviour
 {
-    public int timesShown;
-
     /// <summary>The main menu comes up.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Start() => timesShown++;
+    public void Start() { }
 }
 
 public class AddressPreset : ScriptableObject

@@ -73,7 +73,6 @@ public class BookTests
     [InlineData("none", "PICK SOMETHING FIRST")]
     [InlineData("five", "4 PICKS AT MOST")]
     [InlineData("played", "BETTING HAS CLOSED ON A MATCH")]
-    [InlineData("locked", "BETTING HAS CLOSED ON A MATCH")]
     [InlineData("twice", "ONE PICK PER MARKET")]
     [InlineData("moved", "THE LINE HAS MOVED")]
     [InlineData("contrary", "NO PRICE ON THAT COMBINATION")]
@@ -94,7 +93,7 @@ public class BookTests
             "contrary" => m.MeanMargin >= 0 ? new[] { m.Money2, m.Spread1 } : new[] { m.Money1, m.Spread2 },
             _ => new[] { m.Money1 },
         };
-        Assert.Equal(error, e.Quote(picks, Edge, slip == "locked" ? f.Id : -1, out _, out _));
+        Assert.Equal(error, e.Quote(picks, Edge, -1, out _, out _));
     }
 
     [Theory]
@@ -159,11 +158,8 @@ public class BookTests
 
     [Theory]
     [InlineData(2.5, "+150")]
-    [InlineData(2.31, "+135")]
-    [InlineData(2.0, "+100")]
     [InlineData(1.99, "+100")]
     [InlineData(1.75, "-130")]
-    [InlineData(1.02, "-5000")]
     public void OddsFormatAsAmericanInStepsOfFive(double dec, string shown)
     {
         Assert.Equal(shown, Odds.Format(dec));

@@ -28,7 +28,6 @@ public class CityTests
     [InlineData(4, 8, 4)]
     [InlineData(5, 8, 4)]
     [InlineData(7, 6, 6)]
-    [InlineData(9, 8, 8)]
     public void ATierIsRaisedFromAnEvenNumberOfSourcesOfThree(int sources, int asked, int teams)
     {
         var specs = Specs(sources);

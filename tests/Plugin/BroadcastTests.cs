@@ -34,20 +34,6 @@ public class BroadcastTests
     }
 
     [Fact]
-    public void ASlotPassedOverByATimeJumpIsResolvedInTheBackground()
-    {
-        using var p = new Play();
-        p.W.NewGame();
-        var first = Play.Engine.State.Fixtures.OrderBy(f => f.Id).First();
-        p.W.Sleep(3);                             // 08:00 to 11:00: the 10:00 first lob is an hour late
-        Assert.Contains("Resolved without broadcast (the 10:00 first lob was skipped): season 1 round 1", p.Log);
-        Assert.DoesNotContain("FIRST LOB", p.Log);
-        Assert.Null(Director.Live);
-        Assert.True(first.Played);
-        Assert.Equal(1, Play.Played);
-    }
-
-    [Fact]
     public void ATimeJumpDuringABroadcastSkipsToItsEndAndCommits()
     {
         using var p = new Play();

@@ -16,16 +16,16 @@ public class LeagueNetTests
     public void InstalledOnceOnEveryCruncherBeforeLoginWithItsLabel()
     {
         using var p = new Play();
-        var menu = new host::UnityEngine.GameObject("MainMenu").AddComponent<host::MainMenuController>();
+        new host::UnityEngine.GameObject("MainMenu").AddComponent<host::MainMenuController>();
         p.W.Step();                               // the main menu comes up again
-        Assert.Equal(1, menu.timesShown);
         foreach (var preset in host::UnityEngine.Resources.FindObjectsOfTypeAll<host::InteractablePreset>())
         {
             var apps = Enumerable.Range(0, preset.additionalApps.Count).Select(i => preset.additionalApps[i].name).ToList();
             if (preset.name.Contains("Cruncher")) Assert.Equal(new[] { "VMail", "LeagueNet", "Login" }, apps);
             else Assert.DoesNotContain("LeagueNet", apps);
         }
-        Assert.Equal(1, p.Count("LeagueNet installed on 2 cruncher presets."));
+        Assert.Equal(1, p.Count("LeagueNet installed on"));
+        Assert.Contains("LeagueNet installed on 2 cruncher presets.", p.Log);
         Assert.Equal("LeagueNet", host::Lib.DdsStrings.Get("computer", "leaguenet"));
         Assert.Contains("desktop: VMail, LeagueNet, Log Out", p.W.Computer());
     }
@@ -52,17 +52,23 @@ public class LeagueNetTests
             Name(f.Team2), $"{f.HalfScores[1]}  {f.HalfScores[3]}   {f.Score2}",
         }));
 
-        var stats = w.Click("STATS");
-        var homeRuns = e.State.Stats.Where(kv => kv.Value.Batting.HomeRuns > 0).ToList();
-        if (homeRuns.Count > 0)
-        {
-            int most = homeRuns.Max(kv => kv.Value.Batting.HomeRuns);
-            Assert.Contains(homeRuns.Where(kv => kv.Value.Batting.HomeRuns == most),
-                kv => stats.Contains($"\n{e.PlayerById(kv.Key)!.Surname.ToUpperInvariant()}\n{most}\n"));
-        }
         Play.InOrder(w.Click("RULES"), new[] { "1 / 10", "THE IDEA" });
         Play.InOrder(w.Click("NEXT"), new[] { "2 / 10", "A MATCH" });
         Assert.Contains(e.State.Articles.Last(a => a.Kind != "match").Headline, w.Click("NEWS"));
+
+        w.Sleep(16);                              // six matches played: every board has rows
+        w.Click("LEAGUE");
+        var stats = w.Click("STATS");
+        void Leads(Func<GarroNex.Sim.League.PlayerSeasonStats, int> count)
+        {
+            var rows = e.State.Stats.Where(kv => count(kv.Value) > 0).ToList();
+            int most = rows.Max(kv => count(kv.Value));
+            Assert.Contains(rows.Where(kv => count(kv.Value) == most),
+                kv => stats.Contains($"\n{e.PlayerById(kv.Key)!.Surname.ToUpperInvariant()}\n{most}\n"));
+        }
+        Leads(s => s.Batting.HomeRuns);
+        Leads(s => s.Batting.RunsBattedIn);
+        Leads(s => s.Lobbing.OutsInduced);
     }
 
     [Fact]

@@ -28,6 +28,7 @@ public class RuleTests
         p.W.NewGame();
         p.W.Sleep(96);                            // to day 5 08:00: 20 first lobs from day 2 on
         Assert.Contains("2 first lobs older than three days were dropped", p.Log);
+        Assert.Contains("Resolved without broadcast (the 10:00 first lob was skipped): season 1 round 1", p.Log);
         Assert.Equal(18, p.Count("Resolved without broadcast"));
         Assert.Equal(18, Play.Played);
     }
