@@ -72,6 +72,23 @@ public class LeagueNetTests
     }
 
     [Fact]
+    public void TheAdsFileIsWrittenAtTheFirstAdAndAnEditedLineShowsInTheSlot()
+    {
+        using var p = new Play();
+        var ads = Path.Combine(p.Folder, "BepInEx", "config", "garronex.ads.txt");
+        p.OnAir();                                // the 10:00 first lob, before its first play
+        Assert.False(File.Exists(ads));
+        p.W.Computer();
+        p.W.Open("LeagueNet");                    // the live box carries an ad
+        Assert.Contains("# LeagueNet ad copy.", File.ReadAllText(ads));
+
+        File.WriteAllText(ads, "elgen | <Elgen> labs of tomorrow | you, but better\nacme | ACME | NOT A SPONSOR\n");
+        p.W.Frames(5);                            // the file is looked at again after 2 real seconds
+        Assert.Contains(" ELGEN LABS OF TOMO YOU, BUT BETTER]", p.W.Click("FRONT"));
+        Assert.Contains("Ads: 1 lines read from garronex.ads.txt. Problems: line 1: brand cut to 18 characters; line 2: unknown sponsor 'acme'", p.Log);
+    }
+
+    [Fact]
     public void FollowOnTheTeamsTabChangesTheFavouriteAndTheTheme()
     {
         using var p = new Play();

@@ -76,6 +76,18 @@ public class LoadAndSaveTests
     }
 
     [Fact]
+    public void ASaveDuringABroadcastPlaysItsFixtureAgainAtItsOwnKickoffOnLoad()
+    {
+        using var p = new Play();
+        var live = p.OnAir();                     // the 10:00 first lob
+        p.W.Wait(0.1);
+        p.W.Save("live");
+        p.W.Load("live");
+        p.Until(() => Director.Live is { Started: true });
+        Assert.Equal((live.Setup.Fixture.Id, live.SlotTime), (Director.Live.Setup.Fixture.Id, Director.Live.SlotTime));
+    }
+
+    [Fact]
     public void LoadWithACorruptLeagueFileStartsANewLeague()
     {
         using var p = new Play();
