@@ -93,10 +93,10 @@ public sealed partial class World
     }
 
     /// <summary>
-    /// What a fresh process would find: no objects, listeners, dialogs, text entries or plug-ins, and none of
-    /// the plug-in's Harmony patches. What the plug-in keeps for the life of a process (its log
-    /// file, its once-only LeagueNet install, the league, the match on air and its sound at the
-    /// cruncher, its caches and timers) is put back as a new process has it.
+    /// What a fresh process would find: no objects, listeners, dialogs, text-table entries or
+    /// plug-ins, and none of the plug-in's Harmony patches. What the plug-in keeps for the life of
+    /// a process (its log file, its once-only LeagueNet install, the league, the match on air and
+    /// its sound at the cruncher, its caches and timers) is put back as a new process has it.
     /// </summary>
     private static void NewProcess()
     {
@@ -266,7 +266,8 @@ public sealed partial class World
         var button = t.GetComponent<Button>();
         if (button != null)
         {
-            // Every text inside shows as drawn, but a shadowed one (the same text twice in the same place) shows once.
+            // Every text inside shows as drawn; a shadowed one (the same text twice in the same
+            // place) shows once.
             var texts = button.GetComponentsInChildren<TextMeshProUGUI>().Where(x => Parsed(x).Length > 0).ToList();
             var label = string.Join(" ", texts.Where((x, i) => i == 0 || Parsed(x) + At(x) != Parsed(texts[i - 1]) + At(texts[i - 1])).Select(Parsed));
             yield return (button, label, "");
