@@ -268,8 +268,8 @@ public sealed partial class World
         {
             // Every text inside shows as drawn; a shadowed one (the same text twice in the same
             // place) shows once.
-            var texts = button.GetComponentsInChildren<TextMeshProUGUI>().Where(x => Parsed(x).Length > 0).ToList();
-            var label = string.Join(" ", texts.Where((x, i) => i == 0 || Parsed(x) + At(x) != Parsed(texts[i - 1]) + At(texts[i - 1])).Select(Parsed));
+            var texts = button.GetComponentsInChildren<TextMeshProUGUI>().Select(x => (Text: Parsed(x), At: At(x))).Where(x => x.Text.Length > 0).ToList();
+            var label = string.Join(" ", texts.Where((x, i) => i == 0 || x != texts[i - 1]).Select(x => x.Text));
             yield return (button, label, "");
             yield break;
         }

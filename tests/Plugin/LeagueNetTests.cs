@@ -1,6 +1,7 @@
 extern alias host;
 using System.Text.RegularExpressions;
 using GarroNex.Sim;
+using GarroNex.Sim.League;
 using SyleRa;
 using SyleRa.App;
 using Xunit;
@@ -59,7 +60,7 @@ public class LeagueNetTests
         w.Sleep(16);                              // six matches played: every board has rows
         w.Click("LEAGUE");
         var stats = w.Click("STATS");
-        void Leads(Func<GarroNex.Sim.League.PlayerSeasonStats, int> count)
+        void Leads(Func<PlayerSeasonStats, int> count)
         {
             var rows = e.State.Stats.Where(kv => count(kv.Value) > 0).ToList();
             int most = rows.Max(kv => count(kv.Value));
@@ -75,7 +76,7 @@ public class LeagueNetTests
     public void TheAdsFileIsWrittenAtTheFirstAdAndAnEditedLineShowsInTheSlot()
     {
         using var p = new Play();
-        var ads = Path.Combine(p.Folder, "BepInEx", "config", "garronex.ads.txt");
+        var ads = Ads.FilePath;
         p.OnAir();                                // the 10:00 first lob, before its first play
         Assert.False(File.Exists(ads));
         p.W.Computer();
