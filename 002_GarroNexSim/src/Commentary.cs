@@ -227,8 +227,9 @@ public static class Commentary
                 if (p.Kind == PlayKind.CheerLarge || p.Kind == PlayKind.Strike) declared = true;
                 // An advert now and then.
                 if (rng.NextDouble() < 0.10) Call(21, Any(Ads, rng));
-                // When a spell before the closing lob ends, the next lobber and striker come in.
-                if (p.Turn < 3 && (i + 1 >= half.Plays.Count || half.Plays[i + 1].Turn != p.Turn))
+                // When a spell before the closing lob ends inside the half, the next lobber and
+                // striker come in.
+                if (p.Turn < 3 && i + 1 < half.Plays.Count && half.Plays[i + 1].Turn != p.Turn)
                 {
                     var np = half.Plays[i + 1];
                     c.Step = 23;

@@ -116,6 +116,10 @@ public class MatchTests
         var win = calls.SingleOrDefault(c => c.Step == 39);
         if (m.Score1 == m.Score2) Assert.Null(win);
         else Assert.Equal(m.Score1 > m.Score2 ? 1 : 4, win!.Team);
+
+        // Halves handed in without their closing lobs end on a spell's last play.
+        foreach (var h in m.Halves) h.Plays.RemoveAt(h.Plays.Count - 1);
+        Assert.Equal(plays.Count - 4, Commentary.Narrate(m, new LeagueFacts(), Weather.Clear, 3).Count(c => c.Step == 19));
     }
 
     [Theory]
