@@ -133,7 +133,7 @@ internal static class LeagueHost
 
             var file = new SaveFile
             {
-                LastSlot = float.IsNaN(last) ? 0f : last,
+                LastSlot = float.IsNaN(last) ? (SessionData.Instance != null ? SessionData.Instance.gameTime : 0f) : last,
                 LastCitySlot = lastCity,
                 League = Engine.Save(),
             };

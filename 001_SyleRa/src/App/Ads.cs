@@ -114,9 +114,9 @@ internal static class Ads
             var stamp = System.IO.File.GetLastWriteTimeUtc(path);
             // The file is parsed again only when its last-write time changes.
             if (_loaded && stamp == _stamp) return;
-            _stamp = stamp;
             var problems = new List<string>();
             Parse(System.IO.File.ReadAllText(path), problems);
+            _stamp = stamp;
             // A file holding only holysmokes lines counts as empty too. Problems found in the
             // built-in text are discarded.
             if (_main.Count == 0) { problems.Add("no usable ads in the file; using the built-in ones"); Parse(DefaultFile, new List<string>()); }

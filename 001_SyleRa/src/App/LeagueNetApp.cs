@@ -167,8 +167,8 @@ public class LeagueNetApp : CruncherAppContent
 
             var sig = Signature();
             if (sig == _signature) return;
-            _signature = sig;
             Render();
+            _signature = sig;
         }
         catch (Exception e) { Plugin.Out("!! LeagueNet: " + e); _next = Time.unscaledTime + 5f; }
     }

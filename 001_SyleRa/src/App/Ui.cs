@@ -658,6 +658,8 @@ internal static class Ui
         t.fontSizeMin = Size(min);
     }
 
+    private static readonly Dictionary<string, Sprite> StripeSprites = new Dictionary<string, Sprite>();
+
     /// <summary>
     /// Diagonal stripes, one cell per `cell` of panel height, alternating every
     /// half `period` cells.
@@ -667,21 +669,28 @@ internal static class Ui
     {
         RectTransform rt = Rect(parent, "Stripes", x0, y0, x1, y1);
         float u = Size(cell);
-        // The size is read straight after creation, so the parent must already be laid out. Unlike
-        // dithers, stripe textures are built anew on every call.
+        // The size is read straight after creation, so the parent must already be laid out. Like
+        // dithers, stripe sprites are cached: by size, both colours with their alpha, and period.
         int w = Math.Clamp((int)(rt.rect.width / u), 8, 512);
         int h = Math.Clamp((int)(rt.rect.height / u), 4, 512);
-        Texture2D t = new Texture2D(w, h, TextureFormat.RGBA32, false);
-        t.filterMode = FilterMode.Point;
-        t.wrapMode = TextureWrapMode.Clamp;
-        t.hideFlags = HideFlags.HideAndDontSave;
-        Color[] px = new Color[w * h];
-        for (int y = 0; y < h; y++)
-            for (int x = 0; x < w; x++)
-                px[y * w + x] = ((x + y) / (period / 2)) % 2 == 0 ? a : b;
-        t.SetPixels(px); t.Apply();
+        string key = $"{w}x{h}:{Tag(a)}{a.a}{Tag(b)}{b.a}/{period}";
+        if (!StripeSprites.TryGetValue(key, out Sprite sp) || sp == null)
+        {
+            Texture2D t = new Texture2D(w, h, TextureFormat.RGBA32, false);
+            t.filterMode = FilterMode.Point;
+            t.wrapMode = TextureWrapMode.Clamp;
+            t.hideFlags = HideFlags.HideAndDontSave;
+            Color[] px = new Color[w * h];
+            for (int y = 0; y < h; y++)
+                for (int x = 0; x < w; x++)
+                    px[y * w + x] = ((x + y) / (period / 2)) % 2 == 0 ? a : b;
+            t.SetPixels(px); t.Apply();
+            sp = Sprite.Create(t, new Rect(0, 0, w, h), new Vector2(0.5f, 0.5f), 100f);
+            sp.hideFlags = HideFlags.HideAndDontSave;
+            StripeSprites[key] = sp;
+        }
         Image img = rt.gameObject.AddComponent<Image>();
-        img.sprite = Sprite.Create(t, new Rect(0, 0, w, h), new Vector2(0.5f, 0.5f), 100f);
+        img.sprite = sp;
         img.raycastTarget = false;
         return rt;
     }
