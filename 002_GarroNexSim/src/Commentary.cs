@@ -134,7 +134,7 @@ public static class Commentary
             calls.Add(call);
             return call;
         }
-        Call Pick0(int step, Line[] pool, string note = null)
+        Call PickCall(int step, Line[] pool, string note = null)
         {
             var l = Pick(pool, c, rng, st);
             return l != null ? Call(step, l.Id, note, l.Group) : null;
@@ -142,13 +142,13 @@ public static class Commentary
 
         // --- Match start ---
         c.Step = 0;
-        Pick0(0, Intro);
+        PickCall(0, Intro);
         // Team 2 is asked for with second: true so the sugarbirds get their second-team take.
         Call(1, "team 1 " + TeamFullKey(m.Team1), note: null).Team = m.Team1.Index;
         Call(2, "team 2 " + TeamFullKey(m.Team2, second: true), note: null).Team = m.Team2.Index;
 
         c.Step = 3;
-        Pick0(3, OpeningEnd);
+        PickCall(3, OpeningEnd);
         Call(4, Any(LineUp, rng));
 
         // Each side introduces itself, then its players: those with a must-say name line
@@ -209,11 +209,11 @@ public static class Commentary
                 // way the "first triple or home run" interjection still sees false on the play
                 // that is itself the first one.
                 c.Play = p; c.BoosThisSpell = boosThisSpell; c.EarlierBigPlay = declared;
-                // Pick keys its history by c.Step, not by the step passed to Pick0. So c.Step must
-                // be set to the same number before every Pick0 call, or the repeat guards look at
+                // Pick keys its history by c.Step, not by the step passed to PickCall. So c.Step must
+                // be set to the same number before every PickCall call, or the repeat guards look at
                 // the wrong step.
                 c.Step = 19;
-                Pick0(19, Plays[p.Kind], Describe(p)).Kind = p.Kind;
+                PickCall(19, Plays[p.Kind], Describe(p)).Kind = p.Kind;
                 // The count goes up only after the pick, so the "first dead lob of a spell" line
                 // sees 0 on that lob.
                 if (p.Kind == PlayKind.Boo) boosThisSpell++;
@@ -221,7 +221,7 @@ public static class Commentary
                 c.Step = 20;
                 // This is 0.25 after a small cheer and 0.5 after anything else.
                 if (rng.NextDouble() < (p.Kind == PlayKind.CheerSmall ? 0.25 : 0.5))
-                    Pick0(20, Interjections);
+                    PickCall(20, Interjections);
                 // This is set after the interjection pick on purpose. Moving it above the pick
                 // would make the first-big-play line unreachable.
                 if (p.Kind == PlayKind.CheerLarge || p.Kind == PlayKind.Strike) declared = true;
@@ -235,7 +235,7 @@ public static class Commentary
                     c.Step = 23;
                     c.NextLobber = np.Lobber;
                     c.NextStriker = np.Striker;
-                    Pick0(23, NextPosition);
+                    PickCall(23, NextPosition);
                 }
             }
 
@@ -265,16 +265,16 @@ public static class Commentary
             if (b > 0 && total <= other && total + b > other)
             {
                 var id = away ? "lead " + LeadKey(m.Team1) : "lead " + LeadKey(m.Team2);
-                var c01 = away ? m.Team1.Index : m.Team2.Index;
+                var leader = away ? m.Team1.Index : m.Team2.Index;
                 // The lead call picks "01" or "01b" at even odds rather than the usual "01"/"02"
                 // takes.
                 var call = Call(27, id + " - " + (rng.NextDouble() < 0.5 ? "01" : "01b"));
-                call.Team = c01; call.Side = away ? 1 : 2;
+                call.Team = leader; call.Side = away ? 1 : 2;
             }
             // An aside after most half-innings.
             c.Play = null; c.Step = 31;
             // An aside follows 85% of half-innings.
-            if (rng.NextDouble() < 0.85) Pick0(31, Narrative);
+            if (rng.NextDouble() < 0.85) PickCall(31, Narrative);
             // After the third half-inning the final innings is announced.
             if (h == 2) { Call(32, "organ final innings"); Call(33, Any(FinalInnings, rng)); }
             // The next position introduced before the fielding side takes over.
@@ -283,7 +283,7 @@ public static class Commentary
             // The incoming lobber and striker are taken from the first play of the next half. Step
             // 34 is what the change-of-sides next-position lines and NewStriker test for.
             c.NextLobber = nh.Plays[0].Lobber; c.NextStriker = nh.Plays[0].Striker;
-            Pick0(34, NextPosition);
+            PickCall(34, NextPosition);
         }
         Call(35, "organ match end");
 
@@ -298,7 +298,7 @@ public static class Commentary
         c.DefendingChampionLost = winner != null && league.DefendingChampion >= 0
             && league.DefendingChampion != winner.Index
             && (m.Team1.Index == league.DefendingChampion || m.Team2.Index == league.DefendingChampion);
-        Pick0(38, winner == null ? FinalDraw : FinalWin);
+        PickCall(38, winner == null ? FinalDraw : FinalWin);
         if (winner != null)
         {
             // TeamKeys is indexed by team index 0..4.
@@ -307,7 +307,7 @@ public static class Commentary
         }
         Call(40, Any(Ending, rng));
         c.Step = 41;
-        Pick0(41, SignOff);
+        PickCall(41, SignOff);
 
         return calls;
     }
