@@ -148,7 +148,7 @@ public static class Simulator
         }
 
         // Each lobber serves up to three lobs, stopping at an out; then the closer lobs once.
-        for (int c = 0; c < 3; c++)
+        for (int c = 0; c < Rules.Turns; c++)
         {
             // Three lobbers in LobbingOrder, each throwing up to LobsPerTurn lobs; an out ends
             // that lobber's turn early.
@@ -202,7 +202,7 @@ public static class Simulator
 
 
         // ---- main play: 3 turns × up to 3 lobs ------------------------------
-        for (int t = 0; t < 3; t++)
+        for (int t = 0; t < Rules.Turns; t++)
         {
             var striker = batters[t];
             var lobber = fielding.Get(rules.LobbingOrder[t]);
@@ -210,7 +210,7 @@ public static class Simulator
             // The bank: legs the striker is credited with when the turn ends.
             int potential = 0;
             bool locked = false;
-            for (int n = 0; n < 3; n++)
+            for (int n = 0; n < Rules.LobsPerTurn; n++)
             {
                 var kind = (PlayKind)rng.Pick(model.Weights(lobber, striker, fielding));
                 var p = new PlayRecord
@@ -259,7 +259,7 @@ public static class Simulator
                 }
 
                 // A turn ends on an out or after the third lob.
-                bool endTurn = p.StrikerOut || n == 2;
+                bool endTurn = p.StrikerOut || n == Rules.LobsPerTurn - 1;
                 if (endTurn)
                 {
                     // A zero bank leaves the striker off base, where the closer can pick them.
