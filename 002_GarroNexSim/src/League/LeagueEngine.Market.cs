@@ -24,13 +24,12 @@ public sealed partial class LeagueEngine
         var key = $"{edge:0.0000}|{BoostSize:0.000}|{string.Join(",", home.Players.Concat(away.Players).Select(p => $"{p.Id}:{p.Lob}:{p.Bat}:{p.Field}"))}";
         if (_markets.TryGetValue(f.Id, out var hit) && hit.Key == key) return hit.Market;
 
-        const int sims = 4_000;
         // The seed depends only on the base seed and the fixture id. A reprice after a lineup
         // change reuses the same draws, so only the lineup moves the prices.
         var seed = Rng.Mix(State.BaseSeed ^ 0x5B00C0FFEEul, (ulong)f.Id + 0x9000);
-        var margins = new int[sims]; var totals = new int[sims];
+        var margins = new int[MarketSims]; var totals = new int[MarketSims];
         int wins = 0, other = 0;
-        for (int s = 0; s < sims; s++)
+        for (int s = 0; s < MarketSims; s++)
         {
             var r = Simulator.PlayMatch(home, away, MatchRules, MatchModel, Rng.Mix(seed, (ulong)s));
             margins[s] = r.Score1 - r.Score2; totals[s] = r.Score1 + r.Score2;
@@ -38,7 +37,7 @@ public sealed partial class LeagueEngine
             if (r.Score1 > r.Score2) wins++; else if (r.Score2 > r.Score1) other++;
         }
 
-        double n = sims;
+        double n = MarketSims;
         var market = new Market { Fixture = f, Win1 = wins / n, Win2 = other / n, Draw = (n - wins - other) / n,
             MeanMargin = margins.Average(), MeanTotal = totals.Average(), Margins = margins, Totals = totals };
         BetLeg MarketLeg(BetKind kind, int team, bool over, double line, double p) => new BetLeg
@@ -62,8 +61,8 @@ public sealed partial class LeagueEngine
         {
             // Margins are whole runs, so a half-line never pushes. At 1.5 the favourite must win
             // by two or more.
-            double adjWin = margins.Count(x => (fav1 ? x : -x) > l) / n;
-            if (Math.Abs(adjWin - 0.5) < best) { best = Math.Abs(adjWin - 0.5); line = l; share = adjWin; }
+            double cover = margins.Count(x => (fav1 ? x : -x) > l) / n;
+            if (Math.Abs(cover - 0.5) < best) { best = Math.Abs(cover - 0.5); line = l; share = cover; }
         }
         // The favourite's leg carries the negative line at its cover rate, and the other side gets
         // the complement.
@@ -181,13 +180,13 @@ public sealed partial class LeagueEngine
             // match where all legs win is a hit. With a money line, the other legs are
             // counted first (decided), a draw among those counts separately (drawHits), and
             // the money-line price on a draw is folded into the combination price.
-            var drv = ours.Where(l => l.Kind != BetKind.Moneyline).ToList();
-            bool mixed = drv.Count < ours.Count;
+            var otherLegs = ours.Where(l => l.Kind != BetKind.Moneyline).ToList();
+            bool mixed = otherLegs.Count < ours.Count;
             int hits = 0, decided = 0, drawHits = 0;
             for (int i = 0; i < market.Margins.Length; i++)
             {
                 int margin = market.Margins[i], total = market.Totals[i];
-                if (drv.All(l => Odds.Grade(l, f.Team1, margin, total) == LegResult.Won))
+                if (otherLegs.All(l => Odds.Grade(l, f.Team1, margin, total) == LegResult.Won))
                 {
                     decided++;
                     // Without a money line, a drawn match in which every leg wins still counts as
@@ -202,23 +201,23 @@ public sealed partial class LeagueEngine
             if (hits < MinComboHits) return "NO PRICE ON THAT COMBINATION";
 
             int samples = market.Margins.Length;
-            double wn = 0, draw;
+            double comboDraw = 0, combo;
             if (!mixed)
-                draw = Math.Pow(1 + edge, ours.Count) * samples / hits;
+                combo = Math.Pow(1 + edge, ours.Count) * samples / hits;
             else
             {
                 // The price of the non-money-line legs alone, taken over every match in which they
                 // all win.
-                wn = Snap(Math.Pow(1 + edge, drv.Count) * samples / decided);
-                // This sets the price so that hits/samples × price + drawHits/samples × wn equals
-                // (1 + edge)^legs.
-                draw = (Math.Pow(1 + edge, ours.Count) - (double)drawHits / samples * wn) / (hits / (double)samples);
+                comboDraw = Snap(Math.Pow(1 + edge, otherLegs.Count) * samples / decided);
+                // This sets the price so that hits/samples × price + drawHits/samples × comboDraw
+                // equals (1 + edge)^legs.
+                combo = (Math.Pow(1 + edge, ours.Count) - (double)drawHits / samples * comboDraw) / (hits / (double)samples);
             }
-            draw = Snap(draw);
+            combo = Snap(combo);
             // Every leg of the group carries the group price. ComboDraw stays 0 when no money line
             // is on the slip.
-            foreach (var l in ours) { l.Combo = draw; l.ComboDraw = wn; }
-            odds *= draw;
+            foreach (var l in ours) { l.Combo = combo; l.ComboDraw = comboDraw; }
+            odds *= combo;
             legs.AddRange(ours);
         }
         return null;
