@@ -264,10 +264,10 @@ public sealed class CityLeague
     public CityFixture PlayNext()
     {
         var f = Next();
-        var ct = State.Teams[f.Team1];
-        var mt = State.Teams[f.Team2];
-        var home = MatchdayTeam(ct, f.Lineup1);
-        var away = MatchdayTeam(mt, f.Lineup2);
+        var team1 = State.Teams[f.Team1];
+        var team2 = State.Teams[f.Team2];
+        var home = MatchdayTeam(team1, f.Lineup1);
+        var away = MatchdayTeam(team2, f.Lineup2);
         var r = Simulator.PlayMatch(home, away, LeagueEngine.MatchRules, LeagueEngine.MatchModel, f.MatchSeed);
         f.Played = true;
         f.Score1 = r.Score1;
@@ -295,12 +295,12 @@ public sealed class CityLeague
             var hi = Math.Max(f.Score1, f.Score2);
             var lo = Math.Min(f.Score1, f.Score2);
             var line = f.Final ? $"{State.Teams[f.Winner].Name.ToUpperInvariant()} WIN THE {FinalName.ToUpperInvariant()}"
-                : f.Winner < 0 ? $"{ct.Code} {f.Score1} {mt.Code} {f.Score2}: HONOURS EVEN"
+                : f.Winner < 0 ? $"{team1.Code} {f.Score1} {team2.Code} {f.Score2}: HONOURS EVEN"
                 : $"{State.Teams[f.Winner].Name.ToUpperInvariant()} {hi}-{lo}";
             Add(new Article
             {
                 Kind = "city-match", Template = "city-match", TeamIndex = f.Winner, Headline = line,
-                Body = $"{ct.Name} {f.Score1}, {mt.Name} {f.Score2}.",
+                Body = $"{team1.Name} {f.Score1}, {team2.Name} {f.Score2}.",
             });
         }
         // The final is appended as soon as the last league match is played, so it is already
@@ -318,9 +318,9 @@ public sealed class CityLeague
         // The final's Winner is never -1 because drawn finals go to Team1.
         var final = State.Fixtures.Last(x => x.Final);
         var win = final.Winner;
-        var run = final.Team1 == win ? final.Team2 : final.Team1;
+        var runnerUp = final.Team1 == win ? final.Team2 : final.Team1;
         // FinalTable is the league order; the final itself does not count in Standings.
-        State.History.Add(new CitySeasonRecord { Season = State.Season, Champion = win, RunnerUp = run, ChampionName = State.Teams[win].Name, FinalTable = Standings().Select(r => r.Team).ToList() });
+        State.History.Add(new CitySeasonRecord { Season = State.Season, Champion = win, RunnerUp = runnerUp, ChampionName = State.Teams[win].Name, FinalTable = Standings().Select(r => r.Team).ToList() });
         var wt = State.Teams[win];
         var champion = new Article { Kind = "city-season", Template = "city-champions", TeamIndex = win, Headline = $"{wt.Name.ToUpperInvariant()}: CHAMPIONS OF THE GUTTER" };
         champion.Body = $"The {wt.Name} are {LeagueName} champions for season {State.Season}. " +
@@ -345,14 +345,14 @@ public sealed class CityLeague
             a.RunsAgainst += f.Score2;
             b.RunsFor += f.Score2;
             b.RunsAgainst += f.Score1;
-            if (f.Winner < 0) { a.Drawn++; b.Drawn++; a.Points += 1; b.Points += 1; }
+            if (f.Winner < 0) { a.Drawn++; b.Drawn++; a.Points += PointsForDraw; b.Points += PointsForDraw; }
             else
             {
                 var w = f.Winner == f.Team1 ? a : b;
                 var l = f.Winner == f.Team1 ? b : a;
                 w.Won++;
                 l.Lost++;
-                w.Points += 3;
+                w.Points += PointsForWin;
             }
         }
         // Ties go to points, then run difference, then runs scored, then the lower index.
