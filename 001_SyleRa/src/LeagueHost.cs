@@ -128,13 +128,10 @@ internal static class LeagueHost
             // If a match is on the air its record is not committed yet, so the resume point is set just before its kick-off
             // and the match is played again when this save is loaded.
             float last = Director.Live != null && !Director.Live.Committed ? Director.Live.SlotTime - 0.03f : _lastSlot;
-            // Written back exactly as it was read.
-            float lastCity = _keptCitySlot;
-
             var file = new SaveFile
             {
                 LastSlot = float.IsNaN(last) ? (SessionData.Instance != null ? SessionData.Instance.gameTime : 0f) : last,
-                LastCitySlot = lastCity,
+                LastCitySlot = _keptCitySlot,
                 League = Engine.Save(),
             };
             File.WriteAllText(SaveGame.GetSaveGameDataPath(e, FileName), JsonSerializer.Serialize(file));
@@ -166,7 +163,7 @@ internal static class LeagueHost
         return list;
     }
 
-    /// <summary>Called from Harmony every frame the clock is running.</summary>
+    /// <summary>Called from the Ticker every frame the clock is running.</summary>
     internal static void Tick()
     {
         SessionData s = SessionData.Instance;
@@ -194,7 +191,7 @@ internal static class LeagueHost
 
         // decimalClock is the hour of the current day, so this is the game time at which today
         // began; slots for earlier days are reached by subtracting whole 24-hour steps from it.
-        float sinceKick = now - s.decimalClock;           // game time at the start of the current day
+        float dayStart = now - s.decimalClock;           // game time at the start of the current day
         // With no resume point yet (a new league), the first tick only records the time, so slots
         // that passed before it are never played.
         if (float.IsNaN(_lastSlot)) { _lastSlot = now; return; }
@@ -203,7 +200,7 @@ internal static class LeagueHost
         foreach (int daysAhead in new[] { -3, -2, -1, 0 })
         foreach (float t in Slots())
         {
-            float slot = sinceKick + daysAhead * 24 + t;
+            float slot = dayStart + daysAhead * 24 + t;
             // The 0.02 h margin keeps a slot at or just after the resume point from being taken a
             // second time. Example: resume point 10.0 and now 15.0 with the default hours gives
             // only the 14:00 slot.
@@ -386,14 +383,14 @@ internal static class LeagueHost
         if (s != null && next.Count > 0)
         {
             b.AppendLine("Next fixtures:");
-            float now = s.gameTime, sinceKick = now - s.decimalClock;
+            float now = s.gameTime, dayStart = now - s.decimalClock;
             var times = new List<float>();
             // Upcoming slots are paired with unplayed fixtures in Id order; a fixture with no slot
             // in the next four days is shown as "later".
             for (int daysAhead = 0; daysAhead < 4 && times.Count < next.Count; daysAhead++)
                 foreach (float t in Slots())
                 {
-                    float slot = sinceKick + daysAhead * 24 + t;
+                    float slot = dayStart + daysAhead * 24 + t;
                     if (slot > now && times.Count < next.Count) times.Add(slot);
                 }
             for (int i = 0; i < next.Count; i++)
@@ -405,8 +402,8 @@ internal static class LeagueHost
             }
         }
 
-        var out_ = st.Players.Where(p => st.Statuses[p.Id].Absence != AbsenceKind.None).ToList();
-        if (out_.Count > 0) b.AppendLine("Unavailable: " + string.Join(", ", out_.Select(p => $"{p.Name} ({st.Statuses[p.Id].Absence}, {st.Statuses[p.Id].MatchesOut} more)")));
+        var unavailable = st.Players.Where(p => st.Statuses[p.Id].Absence != AbsenceKind.None).ToList();
+        if (unavailable.Count > 0) b.AppendLine("Unavailable: " + string.Join(", ", unavailable.Select(p => $"{p.Name} ({st.Statuses[p.Id].Absence}, {st.Statuses[p.Id].MatchesOut} more)")));
 
         b.AppendLine("Latest news:");
         foreach (var a in st.Articles.Where(x => x.Kind != "match").Reverse().Take(5))
