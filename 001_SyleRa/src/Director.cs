@@ -82,11 +82,11 @@ internal static class Director
         var setup = engine.Prepare(engine.Next());
         // This is the clock reading at the slot time: the current decimal clock wound back by the
         // game time that has passed since the slot.
-        var dpValue = sd.decimalClock - (sd.gameTime - slot);
+        var slotClock = sd.decimalClock - (sd.gameTime - slot);
         // C# % keeps the sign of the dividend, so a single % 24 could leave a negative hour.
         // Adding 24 and taking % 24 again puts any value in [0, 24). For example, -3 gives -3 + 24
         // = 21, and 25 gives 1.
-        float clock = ((dpValue % 24f) + 24f) % 24f;
+        float clock = ((slotClock % 24f) + 24f) % 24f;
         Daypart day = clock >= 17f ? Daypart.Evening
             : clock < 6f ? Daypart.Night : Daypart.Day;
         Weather weather = sd.currentFog > 0.35f ? Weather.Fog
@@ -389,15 +389,15 @@ internal static class Director
         var snap = new LiveSnapshot { Setup = live.Setup };
         var r = live.Setup.Result;
         // Halves fully run so far, counted from the lines already played.
-        int half = 0, outsInHalf = 0;
+        int half = 0, playsInHalf = 0;
         // Only lines already played count (i < Cursor), so the screens never show what the
         // commentary has not announced.
         for (int i = 0; i < live.Plan.Cursor && i < live.Plan.Calls.Count; i++)
         {
-            var kc = live.Plan.Calls[i];
-            if (kc.Step == 19) outsInHalf++;
-            else if (kc.Step == 24) { half++; outsInHalf = 0; }
-            else if (kc.Step >= 35) half = 4;
+            var call = live.Plan.Calls[i];
+            if (call.Step == 19) playsInHalf++;
+            else if (call.Step == 24) { half++; playsInHalf = 0; }
+            else if (call.Step >= 35) half = 4;
         }
         // The match is final once it is committed, the next line is an ending clip, or no line
         // remains (99).
@@ -416,15 +416,15 @@ internal static class Director
             var plays = r.Halves[snap.Half].Plays;
             // The count is capped so a plan with more step-19 lines than recorded plays cannot
             // index past the list.
-            int done = Math.Min(outsInHalf, plays.Count);
+            int done = Math.Min(playsInHalf, plays.Count);
             for (int i = 0; i < done; i++) snap.Called.Add(plays[i]);
             snap.Upcoming = done < plays.Count ? plays[done] : null;
             snap.HalfRuns[snap.Half] = snap.Called.Sum(p => p.Scored.Count);
         }
-        if (!snap.Final && outsInHalf > 0 && snap.Half < 4)
+        if (!snap.Final && playsInHalf > 0 && snap.Half < 4)
         {
             var plays = r.Halves[snap.Half].Plays;
-            int done = Math.Min(outsInHalf, plays.Count);
+            int done = Math.Min(playsInHalf, plays.Count);
             snap.LastPlay = plays[done - 1];
             int add = 0;
             for (int i = 0; i < done; i++) { add += plays[i].Scored.Count; if (plays[i].StrikerOut) snap.Outs++; }
@@ -484,14 +484,14 @@ internal static class Director
     }
 
     // The loop stops once the cruncher stops asking for it or the show goes off air.
-    private const float FillSeconds = 0.75f;
+    private const float SoundHoldSeconds = 0.75f;
 
     internal static void TickCruncherSound()
     {
         if (_cruncherSound == null) return;
         // The loop survives only while the cruncher asked within the last 0.75 s and the show is
         // on air. A last request at t = 10.0 keeps it until about t = 10.75.
-        if (UnityEngine.Time.unscaledTime - _cruncherSoundWanted < FillSeconds
+        if (UnityEngine.Time.unscaledTime - _cruncherSoundWanted < SoundHoldSeconds
             && OnAirNow(out _)) return;
         StopCruncherSound();
     }
