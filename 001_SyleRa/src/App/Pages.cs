@@ -91,7 +91,7 @@ internal static class Pages
     /// <summary>
     /// Upper-case short name, used for headings and caps labels. Name gives the mixed-case form.
     /// </summary>
-    private static string NAME(int t) => Roster.ShortNames[t].ToUpperInvariant();
+    private static string UpperName(int t) => Roster.ShortNames[t].ToUpperInvariant();
 
     private static string City()
     {
@@ -123,12 +123,7 @@ internal static class Pages
         HRule(parent, y0, x0, x1, 0.004f, Ink);
     }
 
-    /// <summary>
-    /// Kickoff is the entry point for other classes; the pages here call KickoffText directly.
-    /// </summary>
-    internal static string Kickoff(float t) => KickoffText(t);
-
-    private static string KickoffText(float t)
+    internal static string Kickoff(float t)
     {
         var session = SessionData.Instance;
         if (session == null) return Plugin.Clock(t);
@@ -205,7 +200,7 @@ internal static class Pages
             var kick = LeagueHost.NextKickoffs(1);
             if (next != null)
             {
-                Label(strip, kick.Count > 0 ? KickoffText(kick[0]) : "", S, MastText, 0.4f, 0f, 0.985f, 1f,
+                Label(strip, kick.Count > 0 ? Kickoff(kick[0]) : "", S, MastText, 0.4f, 0f, 0.985f, 1f,
                     TextAlignmentOptions.MidlineRight, Caps);
                 ScoreLine(liveBack, next.Team1, -1, 0.36f, 0.68f, false);
                 ScoreLine(liveBack, next.Team2, -1, 0.03f, 0.35f, false);
@@ -277,7 +272,7 @@ internal static class Pages
             TeamChip(body, r.Team, 0.63f, y0 + 0.020f, 0.645f, y1 - 0.020f);
             // The star marks the defending champion. The table page's footer explains it.
             string star = r.Team == e.State.DefendingChampion ? "*" : "";
-            Label(body, Mark(r.Team, NAME(r.Team) + star), S, Ink, 0.655f, y0, 0.92f, y1, TextAlignmentOptions.MidlineLeft, Caps);
+            Label(body, Mark(r.Team, UpperName(r.Team) + star), S, Ink, 0.655f, y0, 0.92f, y1, TextAlignmentOptions.MidlineLeft, Caps);
             Label(body, $"<b>{r.Points}</b>", S, Ink, 0.9f, y0, 1f, y1, TextAlignmentOptions.MidlineRight, Caps);
         }
     }
@@ -300,7 +295,7 @@ internal static class Pages
         // The chip is inset by 22% of the row height top and bottom, leaving the middle 56%.
         float jersey = (y1 - y0) * 0.22f;
         TeamChip(parent, team, 0.015f, y0 + jersey, 0.03f, y1 - jersey);
-        Label(parent, $"<b>{NAME(team)}</b>", H, Ink, 0.040f, y0, 0.40f, y1, TextAlignmentOptions.MidlineLeft, Caps);
+        Label(parent, $"<b>{UpperName(team)}</b>", H, Ink, 0.040f, y0, 0.40f, y1, TextAlignmentOptions.MidlineLeft, Caps);
         // The at-bat lamp is inset further, by 1.4 times the chip inset (about 31% each side), so
         // it reads smaller than the chip.
         if (batting) Panel(parent, "AtBat", Ui.Live, 0.385f, y0 + jersey * 1.4f, 0.395f, y1 - jersey * 1.4f);
@@ -356,7 +351,7 @@ internal static class Pages
         {
             var next = LeagueHost.NextKickoffs(1);
             Label(body, "<b>NO MATCH ON AIR</b>", H, Ink, 0f, 0.50f, 1f, 0.66f, TextAlignmentOptions.Center, Title);
-            if (next.Count > 0) Label(body, "NEXT FIRST LOB " + KickoffText(next[0]), T, Grey, 0f, 0.36f, 1f, 0.50f,
+            if (next.Count > 0) Label(body, "NEXT FIRST LOB " + Kickoff(next[0]), T, Grey, 0f, 0.36f, 1f, 0.50f,
                 TextAlignmentOptions.Center, Caps);
             return;
         }
@@ -391,7 +386,7 @@ internal static class Pages
         void BoardRow(int team, int h1, int h2, int total, float y0, float y1, bool batting)
         {
             TeamChip(board, team, 0.02f, y0 + 0.07f, 0.045f, y1 - 0.07f);
-            Label(board, $"<b>{NAME(team)}</b>", S, Led, 0.065f, y0, 0.56f, y1, TextAlignmentOptions.MidlineLeft, Caps);
+            Label(board, $"<b>{UpperName(team)}</b>", S, Led, 0.065f, y0, 0.56f, y1, TextAlignmentOptions.MidlineLeft, Caps);
             if (batting) Panel(board, "AtBat", LampOn, 0.555f, y0 + 0.09f, 0.575f, y1 - 0.09f);
             Label(board, Half(h1), S, Led, cols[0] - 0.12f, y0, cols[0], y1, TextAlignmentOptions.MidlineRight, Caps);
             Label(board, Half(h2), S, Led, cols[1] - 0.12f, y0, cols[1], y1, TextAlignmentOptions.MidlineRight, Caps);
@@ -403,7 +398,7 @@ internal static class Pages
         BoardRow(m.Team2.Index, 1, 3, snap.Score2, 0.03f, 0.35f, live && snap.Half % 2 == 1);
 
         // This half's duel: who lobs, who strikes, and the outs so far.
-        var score = Dither(body, "DuelBar", Mast, MastShade, 0f, 0.525f, 0.485f, 0.600f);
+        var duelBar = Dither(body, "DuelBar", Mast, MastShade, 0f, 0.525f, 0.485f, 0.600f);
         if (live)
         {
             // Turns 0 to 2 are the three spells, shown 1-based. Turn 3 or more is the one closing
@@ -411,7 +406,7 @@ internal static class Pages
             string head = snap.Upcoming == null ? "END OF HALF-INNING"
                 : snap.Upcoming.Turn >= 3 ? "THE CLOSING LOB"
                 : $"SPELL {snap.Upcoming.Turn + 1} OF 3 · LOB {snap.Upcoming.LobInTurn + 1}";
-            Label(score, head, S, MastText, 0.020f, 0f, 0.98f, 1f, TextAlignmentOptions.MidlineLeft, Caps);
+            Label(duelBar, head, S, MastText, 0.020f, 0f, 0.98f, 1f, TextAlignmentOptions.MidlineLeft, Caps);
 
             // Falls back to the last called play, so the lobber and striker stay named after the
             // half ends.
@@ -444,8 +439,8 @@ internal static class Pages
         {
             // The verdict uses the stored result, not the snapshot's running scores.
             string verdict = result.Score1 == result.Score2 ? "A DRAW"
-                : NAME(result.Score1 > result.Score2 ? m.Team1.Index : m.Team2.Index) + " WIN";
-            Label(score, "FULL TIME", S, MastText, 0.020f, 0f, 0.98f, 1f, TextAlignmentOptions.MidlineLeft, Caps);
+                : UpperName(result.Score1 > result.Score2 ? m.Team1.Index : m.Team2.Index) + " WIN";
+            Label(duelBar, "FULL TIME", S, MastText, 0.020f, 0f, 0.98f, 1f, TextAlignmentOptions.MidlineLeft, Caps);
             Label(body, $"<b>{verdict}</b>", H, Ui.Accent, 0.005f, 0.330f, 0.485f, 0.500f,
                 TextAlignmentOptions.MidlineLeft, Title);
         }
@@ -486,7 +481,7 @@ internal static class Pages
         else
         {
             string note = !live ? "THAT'S THE MATCH"
-                : snap.Half == 0 ? "FIRST LOB TO COME" : NAME(half.Batting.Index) + " TO BAT";
+                : snap.Half == 0 ? "FIRST LOB TO COME" : UpperName(half.Batting.Index) + " TO BAT";
             Label(plays, note, S, Grey, 0.02f, 0.5f, 0.98f, 1f, TextAlignmentOptions.MidlineLeft, Caps);
         }
         Label(body, "ON ANY TV", S, Grey, 0.2f, 0f, 0.485f, 0.100f, TextAlignmentOptions.MidlineRight, Caps);
@@ -622,7 +617,7 @@ internal static class Pages
         void Row(int team, int a, int b, int total, float ry0, float ry1, bool won)
         {
             TeamChip(box, team, 0.015f, ry0 + B, 0.030f, ry1 - B);
-            Label(box, won ? $"<b>{NAME(team)}</b>" : NAME(team), T, Ink, 0.045f, ry0, 0.6f, ry1, TextAlignmentOptions.MidlineLeft, Caps);
+            Label(box, won ? $"<b>{UpperName(team)}</b>" : UpperName(team), T, Ink, 0.045f, ry0, 0.6f, ry1, TextAlignmentOptions.MidlineLeft, Caps);
             Label(box, $"{a}  {b}   <b>{total}</b>", T, Ink, 0.6f, ry0, 0.985f, ry1, TextAlignmentOptions.MidlineRight, Caps);
         }
         // Team1 scored in halves 0 and 2, and Team2 in 1 and 3.
@@ -633,7 +628,7 @@ internal static class Pages
         var reserves = f.Lineup1.Concat(f.Lineup2).Where(id => id.Contains("-reserve-"))
             .Select(id => e.PlayerById(id)?.Surname).Where(n => n != null).ToList();
         string note = reserves.Count > 0 ? "RESERVES: " + string.Join(", ", reserves).ToUpperInvariant()
-            : f.Winner < 0 ? "A DRAW" : $"{NAME(f.Winner)} WIN";
+            : f.Winner < 0 ? "A DRAW" : $"{UpperName(f.Winner)} WIN";
         Label(box, note, S, Grey, 0.015f, 0.02f, 0.985f, 0.24f, TextAlignmentOptions.MidlineLeft, Caps);
     }
 
@@ -663,7 +658,7 @@ internal static class Pages
             // Name with a jersey chip on its left.
             TeamChip(body, r.Team, 0.005f, y0 + 0.025f, 0.020f, y1 - 0.025f);
             string star = r.Team == e.State.DefendingChampion ? "*" : "";
-            Label(body, $"{i + 1} {Mark(r.Team, NAME(r.Team) + star)}", T, Ink, 0.030f, y0, 0.48f, y1, TextAlignmentOptions.MidlineLeft, Caps);
+            Label(body, $"{i + 1} {Mark(r.Team, UpperName(r.Team) + star)}", T, Ink, 0.030f, y0, 0.48f, y1, TextAlignmentOptions.MidlineLeft, Caps);
             int[] figures = { r.Played, r.Won, r.Drawn, r.Lost, r.RunDiff, r.Points };
             for (int f = 0; f < figures.Length; f++)
             {
@@ -701,7 +696,7 @@ internal static class Pages
             if (live != null && f.Id == live.Setup.Fixture.Id) continue;
             // Kickoffs are handed out in order to listed fixtures only, so the nth listed gets the
             // nth time. Beyond the known times, a fixture reads LATER.
-            due.Add((next < kicks.Count ? KickoffText(kicks[next++]) : "LATER", f, false));
+            due.Add((next < kicks.Count ? Kickoff(kicks[next++]) : "LATER", f, false));
             // At most five rows fit at 0.19 steps.
             if (due.Count >= 5) break;
         }
@@ -721,7 +716,7 @@ internal static class Pages
                 TextAlignmentOptions.MidlineLeft, Caps);
             Label(body, $"{StageText(f)}", S, Grey, 0.5f, y0 + 0.09f, 0.99f, y1, TextAlignmentOptions.MidlineRight, Caps);
             TeamChip(body, f.Team1, 0.01f, y0 + 0.02f, 0.025f, y0 + 0.08f);
-            Label(body, $"{Mark(f.Team1, $"<b>{NAME(f.Team1)}</b>")}  v  {Mark(f.Team2, $"<b>{NAME(f.Team2)}</b>")}", T, Ink, 0.035f, y0, 0.99f, y0 + 0.1f,
+            Label(body, $"{Mark(f.Team1, $"<b>{UpperName(f.Team1)}</b>")}  v  {Mark(f.Team2, $"<b>{UpperName(f.Team2)}</b>")}", T, Ink, 0.035f, y0, 0.99f, y0 + 0.1f,
                 TextAlignmentOptions.MidlineLeft, Caps);
         }
     }
@@ -754,8 +749,8 @@ internal static class Pages
         int delta = share >= 0f ? Fans.ShareChange(team) : 0;
         string shift = delta > 0 ? $" <color=#2F6B1E>(+{delta})</color>" : delta < 0 ? $" <color=#B0281E>({delta})</color>" : "";
         // The share is a fraction. For example, 0.347 shows as 35%.
-        string loud = share >= 0f ? $" · {Mathf.RoundToInt(share * 100)}% OF {City().ToUpperInvariant()}{shift}" : "";
-        var heading = Label(body, $"{Ordinal(place)} · {here.Won}-{here.Drawn}-{here.Lost}{(team == e.State.DefendingChampion ? " · CHAMPS" : "")}{loud}",
+        string shareText = share >= 0f ? $" · {Mathf.RoundToInt(share * 100)}% OF {City().ToUpperInvariant()}{shift}" : "";
+        var heading = Label(body, $"{Ordinal(place)} · {here.Won}-{here.Drawn}-{here.Lost}{(team == e.State.DefendingChampion ? " · CHAMPS" : "")}{shareText}",
             S, Grey, 0.085f, 0.70f, 0.72f, 0.79f, TextAlignmentOptions.MidlineLeft, Caps);
         // Long headings shrink from S down to 0.028 instead of wrapping.
         ShrinkToFit(heading, S, 0.028f);
@@ -815,7 +810,7 @@ internal static class Pages
     internal static void Stats(Transform body, LeagueEngine e)
     {
         // Stats for ids that no longer match a player are left out.
-        var all = e.State.Stats.Select(kv => (Player: e.PlayerById(kv.Key), StatS: kv.Value))
+        var all = e.State.Stats.Select(kv => (Player: e.PlayerById(kv.Key), Stats: kv.Value))
             .Where(x => x.Player != null).ToList();
 
         void Board(string title, IEnumerable<(GarroNex.Sim.Player Player, string Value)> top, float x0, float y0, float x1, float y1)
@@ -836,18 +831,18 @@ internal static class Pages
             }
         }
 
-        Board("HOME RUNS", all.Where(x => x.StatS.Batting.HomeRuns > 0)
-            .OrderByDescending(x => x.StatS.Batting.HomeRuns).Select(x => (x.Player, x.StatS.Batting.HomeRuns.ToString())), 0f, 0.51f, 0.49f, 1f);
-        Board("RUNS IN", all.Where(x => x.StatS.Batting.RunsBattedIn > 0)
-            .OrderByDescending(x => x.StatS.Batting.RunsBattedIn).Select(x => (x.Player, x.StatS.Batting.RunsBattedIn.ToString())), 0.51f, 0.51f, 1f, 1f);
+        Board("HOME RUNS", all.Where(x => x.Stats.Batting.HomeRuns > 0)
+            .OrderByDescending(x => x.Stats.Batting.HomeRuns).Select(x => (x.Player, x.Stats.Batting.HomeRuns.ToString())), 0f, 0.51f, 0.49f, 1f);
+        Board("RUNS IN", all.Where(x => x.Stats.Batting.RunsBattedIn > 0)
+            .OrderByDescending(x => x.Stats.Batting.RunsBattedIn).Select(x => (x.Player, x.Stats.Batting.RunsBattedIn.ToString())), 0.51f, 0.51f, 1f, 1f);
         // At least 10 lobs are needed to keep tiny samples off the board. The ".000" format drops
         // the leading zero, so 7 hits in 20 lobs reads ".350".
-        Board("HIT RATE", all.Where(x => x.StatS.Batting.Lobs >= 10)
-            .OrderByDescending(x => (double)x.StatS.Batting.Hits / x.StatS.Batting.Lobs)
-            .Select(x => (x.Player, ((double)x.StatS.Batting.Hits / x.StatS.Batting.Lobs).ToString(".000"))), 0f, 0.02f, 0.49f, 0.49f);
-        Board("OUTS BY LOB", all.Where(x => x.StatS.Lobbing.OutsInduced > 0)
-            .OrderByDescending(x => x.StatS.Lobbing.OutsInduced)
-            .Select(x => (x.Player, x.StatS.Lobbing.OutsInduced.ToString())), 0.51f, 0.02f, 1f, 0.49f);
+        Board("HIT RATE", all.Where(x => x.Stats.Batting.Lobs >= 10)
+            .OrderByDescending(x => (double)x.Stats.Batting.Hits / x.Stats.Batting.Lobs)
+            .Select(x => (x.Player, ((double)x.Stats.Batting.Hits / x.Stats.Batting.Lobs).ToString(".000"))), 0f, 0.02f, 0.49f, 0.49f);
+        Board("OUTS BY LOB", all.Where(x => x.Stats.Lobbing.OutsInduced > 0)
+            .OrderByDescending(x => x.Stats.Lobbing.OutsInduced)
+            .Select(x => (x.Player, x.Stats.Lobbing.OutsInduced.ToString())), 0.51f, 0.02f, 1f, 0.49f);
     }
 
     // ---- Rules -------------------------------------------------------------
@@ -892,7 +887,7 @@ internal static class Pages
         page = Math.Min(page, stories.Count - 1);
 
         var a = stories[page];
-        string team = a.TeamIndex >= 0 ? $" · {NAME(a.TeamIndex)}" : "";
+        string team = a.TeamIndex >= 0 ? $" · {UpperName(a.TeamIndex)}" : "";
         Label(body, Kicker(a) + team, S, a.Noir ? Grey : Ui.Accent, 0f, 0.90f, 1f, 1f, TextAlignmentOptions.MidlineLeft, Caps);
         Label(body, $"<b>{a.Headline}</b>", H, Ink, 0f, 0.66f, 1f, 0.90f, TextAlignmentOptions.TopLeft, Title, true);
         HRule(body, 0.65f, 0f, 1f);
