@@ -264,12 +264,12 @@ public class LeagueNetApp : CruncherAppContent
     /// <summary>
     /// Switching tabs always starts at page 0.
     /// </summary>
-    private void Open(Tab tab) { _tab = tab; _page = 0; _signature = ""; }
+    internal void GoTo(Tab tab) { _tab = tab; _page = 0; _signature = ""; }
     /// <summary>
     /// The page never goes below 0. Any upper limit is left to the page drawers.
     /// </summary>
-    private void Page(int delta) { _page = Math.Max(0, _page + delta); _signature = ""; }
-    private void SelectTeam(int t) { _team = t; _signature = ""; }
+    internal void Turn(int delta) { _page = Math.Max(0, _page + delta); _signature = ""; }
+    internal void PickTeam(int t) { _team = t; _signature = ""; }
 
     private void Render()
     {
@@ -331,7 +331,7 @@ public class LeagueNetApp : CruncherAppContent
                 // The live page lights FRONT, the league pages light LEAGUE.
                 || (tab == Tab.Front && _tab == Tab.Live)
                 || (tab == Tab.Table && IsLeague(_tab));
-            Ui.Button(_tabs, label, () => Open(tab), i * w + .002f, .05f, (i + 1) * w - .002f, .95f, on, .042f);
+            Ui.Button(_tabs, label, () => GoTo(tab), i * w + .002f, .05f, (i + 1) * w - .002f, .95f, on, .042f);
         }
 
         Ticker(e);
@@ -351,7 +351,7 @@ public class LeagueNetApp : CruncherAppContent
             for (int i = 0; i < LeaguePages.Length; i++)
             {
                 var (tab, label) = LeaguePages[i];
-                Ui.Button(_body, label, () => Open(tab),
+                Ui.Button(_body, label, () => GoTo(tab),
                     i * pw + (i == 0 ? 0f : .004f), .905f,
                     (i + 1) * pw - (i == LeaguePages.Length - 1 ? 0f : .004f), 1f, _tab == tab, .038f);
             }
@@ -455,9 +455,6 @@ public class LeagueNetApp : CruncherAppContent
         };
     }
     internal static string Short(int team) => Roster.ShortNames[team];
-    internal void GoTo(Tab t) => Open(t);
-    internal void Turn(int delta) => Page(delta);
-    internal void PickTeam(int t) => SelectTeam(t);
     /// <summary>Sets the favourite team from inside the app.</summary>
     internal void SetFavourite(int t)
     {
