@@ -34,7 +34,7 @@ internal static class BetsPage
     /// </summary>
     private static int _stakeIndex = 2;
     private static string _message;
-    private static GarroNex.Sim.League.LeagueEngine _engine;
+    private static LeagueEngine _engine;
     internal static int Revision;
 
     private static readonly List<BetLeg> Slip = new();
@@ -84,9 +84,9 @@ internal static class BetsPage
     private static readonly Color Navy = Ui.Hex("000060"), Magenta = Ui.Hex("FF55FF"), Ticket = Ui.Hex("FFF3A0");
     private static readonly Color Cyan = Ui.Hex("55FFFF"), Boost = Ui.Hex("AA00AA");
 
-    private static string N(long n) => n.ToString("N0", CultureInfo.InvariantCulture);
+    private static string Amount(long n) => n.ToString("N0", CultureInfo.InvariantCulture);
 
-    private static string L(double x) => x.ToString("0.0", CultureInfo.InvariantCulture);
+    private static string LineValue(double x) => x.ToString("0.0", CultureInfo.InvariantCulture);
 
     internal static string LegText(BetLeg leg, bool match = false)
     {
@@ -94,8 +94,8 @@ internal static class BetsPage
         return leg.Kind switch
         {
             BetKind.Moneyline => $"{code} ML",
-            BetKind.Spread => $"{code} {(leg.Line > 0 ? "+" : "")}{L(leg.Line)}",
-            _ => (leg.Over ? "O" : "U") + " " + L(leg.Line) + (match ? " " + Code(leg.Team1) + "/" + Code(leg.Team2) : ""),
+            BetKind.Spread => $"{code} {(leg.Line > 0 ? "+" : "")}{LineValue(leg.Line)}",
+            _ => (leg.Over ? "O" : "U") + " " + LineValue(leg.Line) + (match ? " " + Code(leg.Team1) + "/" + Code(leg.Team2) : ""),
         };
     }
 
@@ -163,7 +163,7 @@ internal static class BetsPage
         var pays = 400 + (int)((uint)(r * 2654435761U) % 90) * 50;   // 400..4850
         // Two to four picks while r is not negative.
         var legs = 2 + r % 3;
-        return $"<color=#FFFF55>JUST IN</color>  {who} WON {N(pays)} CR ON {legs} PICKS  ·  "
+        return $"<color=#FFFF55>JUST IN</color>  {who} WON {Amount(pays)} CR ON {legs} PICKS  ·  "
              + "YOU'RE NEXT!";
     }
 
@@ -213,7 +213,7 @@ internal static class BetsPage
         Ui.Shadowed(bar, "<b>STARCH SPORTSBOOK</b>", T, Yellow, Color.black,
             0.06f, 0.1f, 0.6f, 0.9f, TextAlignmentOptions.MidlineLeft, Ui.Title);
         Ui.Icon(bar, "bet_coin.png", 0.945f, 0.14f, 0.99f, 0.86f);
-        Ui.Shadowed(bar, "<b>" + N(LeagueHost.Money) + " CR</b>", T, Color.white, Color.black,
+        Ui.Shadowed(bar, "<b>" + Amount(LeagueHost.Money) + " CR</b>", T, Color.white, Color.black,
             0.60f, 0.1f, 0.94f, 0.9f, TextAlignmentOptions.MidlineRight, Ui.Title);
 
         // The lamps: alternating bulbs chasing along the bottom and the top of the marquee.
@@ -223,12 +223,12 @@ internal static class BetsPage
                 var x = (i + 0.5f) / 40f;
                 var y0 = edge == 0 ? 0f : 0.86f;
                 var y1 = y0 + 0.14f;
-                var ob = Ui.Panel(bar, "Bulb", Color.white, x - 0.006f, y0, x + 0.006f, y1).GetComponent<Image>();
+                var bulb = Ui.Panel(bar, "Bulb", Color.white, x - 0.006f, y0, x + 0.006f, y1).GetComponent<Image>();
                 var even = (i + edge) % 2 == 0;
                 var lit = Yellow;
                 Color dim = Ui.Hex("AA5500");
-                ob.color = even ? lit : dim;
-                Ui.Blinkers.Add(on => ob.color = even != on ? lit : dim);
+                bulb.color = even ? lit : dim;
+                Ui.Blinkers.Add(on => bulb.color = even != on ? lit : dim);
             }
     }
 
@@ -304,11 +304,11 @@ internal static class BetsPage
                 }
             }
 
-        var ks = Stakes();
-        _stakeIndex = Math.Clamp(_stakeIndex, 0, ks.Count - 1);
+        var stakes = Stakes();
+        _stakeIndex = Math.Clamp(_stakeIndex, 0, stakes.Count - 1);
         // The stake shown is captured here. The PLACE BET click uses this value, not a later
         // index.
-        var stake0 = ks[_stakeIndex];
+        var stake = stakes[_stakeIndex];
         var ticket = Ui.Picture(body, "bet_ticket.png", 0, .100f, 1, .255f);
         var canBet = false;
         // A pending message hides the quote until the next plain Touch() clears it.
@@ -328,11 +328,11 @@ internal static class BetsPage
             {
                 canBet = true;
                 // Rounded half away from zero: 25 at 3.5 shows 88, not 87.5.
-                var pays = (int)Math.Round(stake0 * total, MidpointRounding.AwayFromZero);
+                var pays = (int)Math.Round(stake * total, MidpointRounding.AwayFromZero);
                 Ui.Label(ticket, $"<b>{(Slip.Count == 1 ? "SINGLE" : $"PARLAY x{Slip.Count}")}</b> "
                                  + $"PAYS {Odds.Format(total)}", S, Color.black, .03f, .57f, .55f, 1f,
                     TextAlignmentOptions.MidlineLeft);
-                var winner = Ui.Label(ticket, $"<b>{stake0} WINS {N(pays)}!</b>", T, DeepRed,
+                var winner = Ui.Label(ticket, $"<b>{stake} WINS {Amount(pays)}!</b>", T, DeepRed,
                     .45f, .57f, .97f, 1f, TextAlignmentOptions.MidlineRight, Ui.Title);
                 var win = DeepRed;
                 Color hot = Ui.Hex("FF1F7A");
@@ -340,8 +340,8 @@ internal static class BetsPage
             }
 
             ShrinkToFit(picks);
-            // Four matches the cap Offer enforces.
-            if (canBet && Slip.Count < 4) Ui.Label(ticket, "ADD A PICK, WIN MORE!", S, DeepRed,
+            // The same cap that Offer enforces.
+            if (canBet && Slip.Count < LeagueEngine.MaxLegs) Ui.Label(ticket, "ADD A PICK, WIN MORE!", S, DeepRed,
                 .60f, .15f, .97f, .57f, TextAlignmentOptions.MidlineRight);
 
             void ShrinkToFit(string text) =>
@@ -350,11 +350,11 @@ internal static class BetsPage
         }
         // The index may go below zero here; Board clamps it on the next draw.
         Ui.Button(body, "-", () => { _stakeIndex--; Touch(); }, 0f, 0, .07f, .095f);
-        Ui.Label(body, $"STAKE <b>{stake0}</b>", S, Ui.Ink, .075f, 0, .275f, .095f);
+        Ui.Label(body, $"STAKE <b>{stake}</b>", S, Ui.Ink, .075f, 0, .275f, .095f);
         Ui.Button(body, "+", () => { _stakeIndex++; Touch(); }, .280f, 0, .350f, .095f);
         // The button is wired whether or not the quote passed. Place and LeagueHost.PlaceBet
         // decide.
-        var bet = Ui.Button(body, "<b>PLACE BET!</b>", () => Place(e, stake0),
+        var bet = Ui.Button(body, "<b>PLACE BET!</b>", () => Place(e, stake),
             .38f, 0, .78f, .10f, size: T, fill: canBet ? Ui.Live : DeepRed, ink: Yellow);
         var face = bet.Find("Field")?.GetComponent<Image>();
         if (canBet && face != null)
@@ -381,7 +381,7 @@ internal static class BetsPage
             {
                 // Checked after the removal, so swapping within a market still works on a full
                 // slip.
-                if (Slip.Count >= 4) { Touch("4 PICKS AT MOST"); return; }
+                if (Slip.Count >= LeagueEngine.MaxLegs) { Touch($"{LeagueEngine.MaxLegs} PICKS AT MOST"); return; }
                 Slip.Add(offer);
             }
             Touch();
@@ -422,10 +422,10 @@ internal static class BetsPage
         var near = news.Any(b => b.State == BetState.Lost);
         // The batch is keyed by its highest id. The splash is rebuilt on every draw, and this
         // keeps the sound to once per batch.
-        var bank = news.Max(b => b.Id);
-        if (hit && bank != _splashSounded)
+        var newest = news.Max(b => b.Id);
+        if (hit && newest != _splashSounded)
         {
-            _splashSounded = bank;
+            _splashSounded = newest;
             LeagueHost.BetSound("win");                  // once per batch of results
         }
         Color border = hit ? Yellow : Magenta, liveBorder = hit ? Green : Cyan;
@@ -435,7 +435,7 @@ internal static class BetsPage
         var bg = Ui.Panel(panel, "Inner", Color.black, .012f, .05f, .988f, .95f);
         // No win and no loss means every settled bet was a push.
         var head = hit ? "WINNER!" : near ? "SO CLOSE!" : "STAKE RETURNED";
-        var claim = hit ? "+" + N(paid) + " CR" : near ? "YOUR LUCK IS DUE!" : "NO HARM DONE. GO AGAIN!";
+        var claim = hit ? "+" + Amount(paid) + " CR" : near ? "YOUR LUCK IS DUE!" : "NO HARM DONE. GO AGAIN!";
         Ui.Shadowed(bg, "<b>" + head + "</b>", .070f, hit ? Yellow : Magenta,
             hit ? DeepRed : Ui.Hex("550055"), .10f, .58f, .90f, .98f, TextAlignmentOptions.Center, Ui.Title);
         Ui.Label(bg, "<b>" + claim + "</b>", .055f, hit ? Green : Amber, .10f, .30f, .90f, .60f);
@@ -466,7 +466,7 @@ internal static class BetsPage
         Slip.Clear();
         LeagueHost.BetSound("stake");
         // Uses the odds stored on the placed bet, with the same rounding as the ticket.
-        Touch($"IT'S ON! BET #{bet.Id}: {stake} TO WIN {N((int)Math.Round(stake * bet.Odds, MidpointRounding.AwayFromZero))}. GOOD LUCK!");
+        Touch($"IT'S ON! BET #{bet.Id}: {stake} TO WIN {Amount((int)Math.Round(stake * bet.Odds, MidpointRounding.AwayFromZero))}. GOOD LUCK!");
     }
 
     // ---------- my bets ----------
@@ -495,7 +495,7 @@ internal static class BetsPage
                 TextAlignmentOptions.MidlineLeft);
             var (status, col) = b.State switch
             {
-                BetState.Won => ("WON " + N(b.Payout) + "!", Ui.Good),
+                BetState.Won => ("WON " + Amount(b.Payout) + "!", Ui.Good),
                 BetState.Lost => ("LOST", Ui.Live),
                 BetState.Void => ("STAKE BACK", Ui.Grey),
                 _ => ("OPEN", Ui.Ink),
@@ -505,8 +505,8 @@ internal static class BetsPage
                 S, Ui.Grey, .005f, bot, .995f, bot + .082f, TextAlignmentOptions.MidlineLeft), S, .028f);
         }
         // Returns minus stakes: 100 staked and 80 returned shows DOWN 20.
-        long bw = book.Returned - book.Staked;
-        Ui.Label(body, $"RECORD {book.Won}-{book.Lost}-{book.Void} · STAKED {N(book.Staked)} · {(bw >= 0 ? "UP" : "DOWN")} {N(Math.Abs(bw))}",
+        long balance = book.Returned - book.Staked;
+        Ui.Label(body, $"RECORD {book.Won}-{book.Lost}-{book.Void} · STAKED {Amount(book.Staked)} · {(balance >= 0 ? "UP" : "DOWN")} {Amount(Math.Abs(balance))}",
             S, Ui.Grey, .005f, 0, .995f, .09f, TextAlignmentOptions.MidlineLeft);
     }
 }
