@@ -203,8 +203,8 @@ internal static class Ads
         Copy c = Pick(key);
         // With no ads loaded, the slot stays empty.
         if (c == null) return;
-        Style k = c.Style;
-        Color border = Ui.Hex(k.Border), alt = Ui.Hex(k.Alt);
+        Style style = c.Style;
+        Color border = Ui.Hex(style.Border), alt = Ui.Hex(style.Alt);
         RectTransform frame = Ui.Panel(parent, "Ad", border, x0, y0, x1, y1);
         var frameImage = frame.GetComponent<UnityEngine.UI.Image>();
         // The frame swaps between the Border and Alt colours with the blink state.
@@ -213,12 +213,12 @@ internal static class Ads
         // The picture is inset by pad, so a strip of the frame colour shows around it as the
         // border.
         float pad = Ui.Size(0.009f);   // inside the frame
-        RectTransform body = Ui.Picture(frame, $"ad_{k.Id}.png", 0f, 0f, 1f, 1f);
+        RectTransform body = Ui.Picture(frame, $"ad_{style.Id}.png", 0f, 0f, 1f, 1f);
         body.offsetMin = new Vector2(pad, pad);
         body.offsetMax = new Vector2(-pad, -pad);
 
-        var ink = Ui.Hex(k.Ink);
-        var shadow = Ui.Hex(k.Shadow);
+        var ink = Ui.Hex(style.Ink);
+        var shadow = Ui.Hex(style.Shadow);
         Ui.Shadowed(body, "<b>" + c.Brand + "</b>", 0.044f, ink, shadow, 0.28f, 0.66f, 0.985f, 0.99f,
                     TextAlignmentOptions.MidlineLeft, Ui.Title, 0.032f);
         if (c.Slogan.Length > 0)
@@ -226,7 +226,7 @@ internal static class Ads
                         TextAlignmentOptions.MidlineLeft, Ui.Caps, 0.030f);
         if (c.Burst.Length > 0)
         {
-            RectTransform ribbon = Ui.Picture(body, "ad_ribbon.png", 0.33f, 0f, 0.995f, 0.38f, Ui.Hex(k.Ribbon));
+            RectTransform ribbon = Ui.Picture(body, "ad_ribbon.png", 0.33f, 0f, 0.995f, 0.38f, Ui.Hex(style.Ribbon));
             Ui.ShrinkToFit(Ui.Label(ribbon, "<b>" + c.Burst + "</b>", 0.040f, Color.black, 0.04f, 0.15f, 0.94f, 1f,
                                     TextAlignmentOptions.Center, Ui.Caps, false), 0.04f, 0.03f);
             var go = ribbon.gameObject;
