@@ -53,7 +53,7 @@ internal static class Ui
     internal static bool BlinkPhase;
 
     /// <summary>
-    /// Each seat's mast / mast text / mast block, and its accent, in seat order.
+    /// Each team's mast / mast text / mast block, and its accent, in team order.
     /// </summary>
     private static readonly (string Mast, string Text, string Block, string Accent)[] Themes = new (string, string, string, string)[]
     {
@@ -70,29 +70,29 @@ internal static class Ui
     };
 
     /// <summary>
-    /// Repaint the whole kit in one seat's colours. Called with the team, or with
+    /// Repaint the whole kit in one team's colours. Called with the team, or with
     /// -1 to put it back, and everything between reads the colours afterwards.
     /// </summary>
     internal static void ApplyTheme(int team)
     {
-        // Any seat outside the table, -1 included, restores every themed colour to its default.
-        if (team < 0 || team >= Themes.Length) { ThemeTeam = -1; Mast = Hex(DefaultMast); MastText = Hex(DefaultMastText); MastBlock = Hex("C0C0C0"); Accent = Hex(DefaultAccent); Face = Hex(DefaultFace); Paper = Hex(DefaultPaper); PaperDark = Hex(DefaultPaperDark); BevelLight = Hex(DefaultMastText); BevelShade = Hex("808080"); return; }
+        // Any team outside the table, -1 included, restores every themed colour to its default.
+        if (team < 0 || team >= Themes.Length) { ThemeTeam = -1; Mast = Hex(DefaultMast); MastText = Hex(DefaultMastText); MastBlock = Hex(DefaultBlock); Accent = Hex(DefaultAccent); Face = Hex(DefaultFace); Paper = Hex(DefaultPaper); PaperDark = Hex(DefaultPaperDark); BevelLight = Hex(DefaultMastText); BevelShade = Hex("808080"); return; }
         ThemeTeam = team;
         (string m, string t, string b, string a) = Themes[team];
         Mast = Hex(m); MastText = Hex(t); MastBlock = Hex(b); Accent = Hex(a);
         // The face and bevel are the mast lightened and darkened by fixed
-        // amounts; the second seat is pushed further and then given its own
+        // amounts; the second team is pushed further and then given its own
         // hand-picked lavenders.
-        float siren = team == 1 ? 1.45f : 1f;
-        // For every seat but the second, Face is 58% of the way from the mast to white, BevelLight
+        float strength = team == 1 ? 1.45f : 1f;
+        // For every team but the second, Face is 58% of the way from the mast to white, BevelLight
         // 88%, BevelShade 30% toward black, Paper 6% toward the mast and PaperDark 22%.
-        Face = Color.Lerp(Mast, Color.white, 1f - 0.42f * siren);
-        BevelLight = Color.Lerp(Mast, Color.white, 1f - 0.12f * siren);
+        Face = Color.Lerp(Mast, Color.white, 1f - 0.42f * strength);
+        BevelLight = Color.Lerp(Mast, Color.white, 1f - 0.12f * strength);
         BevelShade = Color.Lerp(Mast, Color.black, 0.3f);
-        Paper = Color.Lerp(Hex(DefaultPaper), Mast, 0.06f * siren * siren);
-        PaperDark = Color.Lerp(Hex(DefaultPaper), Mast, 0.22f * siren);
+        Paper = Color.Lerp(Hex(DefaultPaper), Mast, 0.06f * strength * strength);
+        PaperDark = Color.Lerp(Hex(DefaultPaper), Mast, 0.22f * strength);
         // This must come after the blends above, because it overwrites all five colours for the
-        // second seat.
+        // second team.
         if (team == 1) { Face = Hex("D49AFF"); BevelLight = Hex("F3E0FF"); BevelShade = Hex("8A3FD0"); Paper = Hex("F7EEFF"); PaperDark = Hex("E7CCFF"); }
     }
 
@@ -273,7 +273,7 @@ internal static class Ui
     internal static readonly Color Outline = Hex("000000");
 
     /// <summary>
-    /// One colour per seat, in seat order, for the seat chips.
+    /// One colour per team, in team order, for the team chips.
     /// </summary>
     internal static readonly Color[] TeamColours =
     {
@@ -283,8 +283,8 @@ internal static class Ui
         /* Blue   */ Hex("2A55C0"),
         /* Pink   */ Hex("F0509A"),
     };
-    // The themed colours. ApplyTheme repaints them from Themes when a seat
-    // signs in, and -1 puts the defaults back.
+    // The themed colours. ApplyTheme repaints them from Themes when a favourite
+    // team is set, and -1 puts the defaults back.
     internal static Color Face = Hex(DefaultFace);
     internal static Color Paper = Hex(DefaultPaper);
     internal static Color PaperDark = Hex(DefaultPaperDark);
@@ -295,7 +295,7 @@ internal static class Ui
     internal static Color BevelLight = Hex("FFFFFF");
     internal static Color BevelShade = Hex("808080");
 
-    /// <summary>Which seat the theme above is currently set to; -1 is the default</summary>
+    /// <summary>Which team the theme above is currently set to; -1 is the default</summary>
     internal static int ThemeTeam = -1;
     internal static Color Mast = Hex(DefaultMast);
     internal static Color MastText = Hex(DefaultMastText);
@@ -394,8 +394,8 @@ internal static class Ui
         TextMeshProUGUI t = Rect(parent, "Text", x0, y0, x1, y1).gameObject.AddComponent<TextMeshProUGUI>();
         if (font.Font != null) t.font = font.Font;
         // Below the weight threshold the dilated material is used, where there is one.
-        Material property = size < HeavyBelow && font.Heavy != null ? font.Heavy : font.Material;
-        if (property != null) t.fontSharedMaterial = property;
+        Material material = size < HeavyBelow && font.Heavy != null ? font.Heavy : font.Material;
+        if (material != null) t.fontSharedMaterial = material;
         t.fontStyle = font.Style;
         t.raycastTarget = false;
         t.enableAutoSizing = false;
@@ -470,7 +470,7 @@ internal static class Ui
         return outer;
     }
 
-    /// <summary>A chip in a seat's own colour; nothing for an unknown seat</summary>
+    /// <summary>A chip in a team's own colour; nothing for an unknown team</summary>
     internal static void TeamChip(Transform parent, int team, float x0, float y0, float x1, float y1)
     {
         if (team < 0 || team >= TeamColours.Length) return;
@@ -617,7 +617,7 @@ internal static class Ui
     /// <summary>A shade of the mast: darker under light mast text, lighter under dark</summary>
     internal static Color MastShade
     {
-        // Light mast text gets the mast darkened to 45%; dark text, as on the yellow seat, gets it
+        // Light mast text gets the mast darkened to 45%; dark text, as on the yellow team, gets it
         // lightened 55% toward white.
         get { return MastText.grayscale > 0.5f ? Darker(Mast, 0.45f) : Color.Lerp(Mast, Color.white, 0.55f); }
     }
