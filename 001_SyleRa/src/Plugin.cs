@@ -21,7 +21,7 @@ public class Plugin : BasePlugin
     public const string Guid = "garronex.league";
     public const string Version = "0.5.0";
 
-    internal static ManualLogSource L;
+    internal static ManualLogSource LogSource;
     internal static ConfigEntry<int> MeetingsPerPair, ReservesPerTeam;
     internal static ConfigEntry<PlayoffFormat> Playoffs;
     internal static ConfigEntry<PlayoffTieBreak> TieBreak;
@@ -46,7 +46,7 @@ public class Plugin : BasePlugin
     /// </summary>
     public override void Load()
     {
-        L = Log;
+        LogSource = Log;
         MeetingsPerPair = Config.Bind("League", "MeetingsPerPair", 2, "How many times each pair of teams meets in the regular season. Takes effect from the next season.");
         Playoffs = Config.Bind("League", "Playoffs", PlayoffFormat.SemisAndFinal, "SemisAndFinal (top four play the District Series, then the winners meet in the Starch Series) or FinalOnly (the top two go straight to the Starch Series).");
         TieBreak = Config.Bind("League", "PlayoffTieBreak", PlayoffTieBreak.Replay, "A drawn playoff match is replayed at the next first lob (Replay), or the higher seed goes through (HigherSeed).");
@@ -165,8 +165,8 @@ public class Plugin : BasePlugin
         }
         catch { where = "--"; }
         try { _file?.WriteLine("[" + where + "] " + msg); } catch { }
-        // L is null until Load assigns it.
-        L?.LogInfo(msg);
+        // LogSource is null until Load assigns it.
+        LogSource?.LogInfo(msg);
     }
 
     /// <summary>
