@@ -179,10 +179,10 @@ public static class Commentary
                     // Named and Step are set before the pick because the name gates read c.Named
                     // and the history is keyed by c.Step.
                     c.Named = p; c.Step = after + 2 * i + 1;
-                    var nj = Pick(NameInterjections, c, rng, st);
+                    var interjection = Pick(NameInterjections, c, rng, st);
                     // If the burst guard drops a pick, that pick has already been counted in the
                     // commentary state.
-                    if (nj != null && nj.Group != lastNameCall) { Call(c.Step, nj.Id, p.Name, nj.Group).Player = p; lastNameCall = nj.Group; }
+                    if (interjection != null && interjection.Group != lastNameCall) { Call(c.Step, interjection.Id, p.Name, interjection.Group).Player = p; lastNameCall = interjection.Group; }
                 }
             }
         }
