@@ -208,7 +208,7 @@ public static class Simulator
             var lobber = fielding.Get(rules.LobbingOrder[t]);
 
             // The bank: legs the striker is credited with when the turn ends.
-            int potential = 0;
+            int bank = 0;
             bool locked = false;
             for (int n = 0; n < Rules.LobsPerTurn; n++)
             {
@@ -232,11 +232,11 @@ public static class Simulator
                         // score. Max stops that cap from lowering a bank a strike has already set
                         // to HomeLegs.
                         if (rules.Banking == BankMode.Best)
-                            potential = System.Math.Max(potential, p.Legs);
+                            bank = Math.Max(bank, p.Legs);
                         else if (rules.Banking == BankMode.SumToLastPlate)
-                            potential = System.Math.Max(potential, System.Math.Min(potential + p.Legs, rules.Bases));
+                            bank = Math.Max(bank, Math.Min(bank + p.Legs, rules.Bases));
                         else
-                            potential = System.Math.Min(potential + p.Legs, rules.HomeLegs);
+                            bank = Math.Min(bank + p.Legs, rules.HomeLegs);
                         break;
 
                     case PlayKind.Strike:
@@ -246,15 +246,15 @@ public static class Simulator
                         // It still moves every runner home and, with StrikeLocksBank, guards what
                         // is banked.
                         if (rules.StrikeIsHomeRun)
-                            potential = rules.HomeLegs;
+                            bank = rules.HomeLegs;
                         else
-                            potential = System.Math.Min(potential + rules.StrikeBankLegs, rules.HomeLegs);
+                            bank = Math.Min(bank + rules.StrikeBankLegs, rules.HomeLegs);
                         if (rules.StrikeLocksBank) locked = true;
                         break;
 
                     case PlayKind.NearMiss:
                         p.StrikerOut = true;
-                        if (!locked) potential = 0;   // only a locked bank survives the out
+                        if (!locked) bank = 0;   // only a locked bank survives the out
                         break;
                 }
 
@@ -263,12 +263,12 @@ public static class Simulator
                 if (endTurn)
                 {
                     // A zero bank leaves the striker off base, where the closer can pick them.
-                    if (potential >= rules.HomeLegs)
+                    if (bank >= rules.HomeLegs)
                         { home[t] = true; p.Scored.Add(striker); }
-                    else if (potential > 0)
-                        onBase[t] = potential;     // banked — runs on later plays
+                    else if (bank > 0)
+                        onBase[t] = bank;     // banked — runs on later plays
                 }
-                p.BankAfter = potential;
+                p.BankAfter = bank;
                 p.BankLocked = locked;
                 p.RunnersAfter = (int[])onBase.Clone();
                 result.Plays.Add(p);
