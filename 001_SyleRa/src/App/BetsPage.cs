@@ -225,10 +225,9 @@ internal static class BetsPage
                 var y1 = y0 + 0.14f;
                 var bulb = Ui.Panel(bar, "Bulb", Color.white, x - 0.006f, y0, x + 0.006f, y1).GetComponent<Image>();
                 var even = (i + edge) % 2 == 0;
-                var lit = Yellow;
                 Color dim = Ui.Hex("AA5500");
-                bulb.color = even ? lit : dim;
-                Ui.Blinkers.Add(on => bulb.color = even != on ? lit : dim);
+                bulb.color = even ? Yellow : dim;
+                Ui.Blinkers.Add(on => bulb.color = even != on ? Yellow : dim);
             }
     }
 
@@ -281,10 +280,9 @@ internal static class BetsPage
                                         TextAlignmentOptions.MidlineRight);
                 if (boosted)
                 {
-                    var word = when;
                     Ui.Blinkers.Add(on =>
                     {
-                        whenText.text = on ? word : "<b>ODDS BOOST!</b>";
+                        whenText.text = on ? when : "<b>ODDS BOOST!</b>";
                         whenText.color = on ? Amber : Magenta;
                     });
                 }
@@ -334,9 +332,7 @@ internal static class BetsPage
                     TextAlignmentOptions.MidlineLeft);
                 var winner = Ui.Label(ticket, $"<b>{stake} WINS {Amount(pays)}!</b>", T, DeepRed,
                     .45f, .57f, .97f, 1f, TextAlignmentOptions.MidlineRight, Ui.Title);
-                var win = DeepRed;
-                Color hot = Ui.Hex("FF1F7A");
-                Ui.Blinkers.Add(on => winner.color = on ? hot : win);   // the payout winks pink ↔ DeepRed
+                Ui.Blinkers.Add(on => winner.color = on ? Pink : DeepRed);   // the payout winks pink ↔ DeepRed
             }
 
             ShrinkToFit(picks);
@@ -359,8 +355,7 @@ internal static class BetsPage
         var face = bet.Find("Field")?.GetComponent<Image>();
         if (canBet && face != null)
         {
-            Color lit = Pink, red = Ui.Live;
-            Ui.Blinkers.Add(on => face.color = on ? lit : red);   // the live button flashes
+            Ui.Blinkers.Add(on => face.color = on ? Pink : Ui.Live);   // the live button flashes
         }
         Ui.Button(body, "CLEAR", () => { Slip.Clear(); Touch(); }, .82f, 0, 1f, .095f);
     }
@@ -397,9 +392,7 @@ internal static class BetsPage
         {
             // a boosted price flashes between the boost colour and pink, and wears a star
             var face = tile.Find("Field")?.GetComponent<Image>();
-            Color boostField = Boost;
-            Color hotField = Pink;
-            if (face != null) Ui.Blinkers.Add(lit => face.color = lit ? hotField : boostField);
+            if (face != null) Ui.Blinkers.Add(lit => face.color = lit ? Pink : Boost);
             Ui.Icon(Ui.Rect(tile, "Star", .86f, .1f, .99f, .9f), "bet_star.png");
         }
         else if (hot)
