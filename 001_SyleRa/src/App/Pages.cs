@@ -234,9 +234,7 @@ internal static class Pages
             // Blinking only works if the button has a "Field" child image. Without one, the button
             // stays static.
             var face = watch.Find("Field")?.GetComponent<Image>();
-            var lit = Hex("FF5555");
-            var red = Ui.Live;
-            if (face != null) Blinkers.Add(on => face.color = on ? lit : red);
+            if (face != null) Blinkers.Add(on => face.color = on ? LampOn : Ui.Live);
         }
         else if (Plugin.BettingEnabled.Value)
         {
