@@ -70,7 +70,7 @@ public sealed class CityLeague
             // already used. If all ten are taken, the fallback below numbers the side instead.
             for (var k = 0; k < nicknames.Length && teamName == null; k++)
             {
-                var candidate = Short(spec.SourceName) + " " + nicknames[(int)(((ulong)h + (ulong)k) % (ulong)nicknames.Length)];
+                var candidate = Short(spec.SourceName) + " " + nicknames[(int)((h + (ulong)k) % (ulong)nicknames.Length)];
                 if (names.Add(candidate)) teamName = candidate;
             }
             var team = new CityTeam
