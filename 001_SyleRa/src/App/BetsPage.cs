@@ -423,8 +423,8 @@ internal static class BetsPage
         }
         Color border = hit ? Yellow : Magenta, liveBorder = hit ? Green : Cyan;
         var panel = Ui.Panel(body, "Splash", border, 0, .260f, 1, .775f);
-        var sf = panel.GetComponent<Image>();
-        Ui.Blinkers.Add(on => sf.color = on ? liveBorder : border);
+        var splashImage = panel.GetComponent<Image>();
+        Ui.Blinkers.Add(on => splashImage.color = on ? liveBorder : border);
         var bg = Ui.Panel(panel, "Inner", Color.black, .012f, .05f, .988f, .95f);
         // No win and no loss means every settled bet was a push.
         var head = hit ? "WINNER!" : near ? "SO CLOSE!" : "STAKE RETURNED";
