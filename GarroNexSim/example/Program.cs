@@ -1,5 +1,5 @@
 // The library's example: a season from a seed, a bet on the next fixture, and a small city tier.
-// Run: dotnet run --project 002_GarroNexSim/example -- 42
+// Run: dotnet run --project GarroNexSim/example -- 42
 using GarroNex.Sim;
 using GarroNex.Sim.League;
 
